@@ -1,0 +1,7 @@
+namespace MeasureApi.Models;
+
+public enum FileType
+{
+    Csv = 0,
+    Xlsx = 1
+}

@@ -1,0 +1,7 @@
+namespace MeasureApi.Models;
+
+public enum PreRequestTokenTarget
+{
+    Header = 0,
+    QueryParam = 1
+}

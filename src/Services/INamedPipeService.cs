@@ -1,0 +1,7 @@
+namespace MeasureApi.Services;
+
+public interface INamedPipeService
+{
+    Task StartServer();
+    void StopServer();
+}
