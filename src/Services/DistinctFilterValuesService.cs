@@ -74,7 +74,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             List<DistinctFilterValue> distinctValues;
 
             // Processar baseado no tipo de conexão
-            if (connectionType.Value == ConnectionType.SQL)
+            if (connectionType.Value == ConnectionType.Database)
             {
                 distinctValues = await GetDistinctValuesFromDatabaseAsync(request, valueField, labelField);
             }

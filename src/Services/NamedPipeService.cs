@@ -171,12 +171,3 @@ public class NamedPipeService : INamedPipeService
         _cancellationTokenSource?.Cancel();
     }
 }
-
-/// <summary>
-/// Interface para o serviço de Named Pipe
-/// </summary>
-public interface INamedPipeService
-{
-    Task StartServer();
-    void StopServer();
-}

@@ -15,8 +15,8 @@ public interface IBlobUploadService
     /// <param name="projectId">Project ID</param>
     /// <param name="authToken">Token JWT para autenticação (Bearer)</param>
     /// <param name="baseUrl">URL base da API (opcional)</param>
-    /// <returns>Tupla com (SasUrl, Filename, StatusMessage)</returns>
-    Task<(string? sasUrl, string? filename, string? message)> GetBlobSasUrlAsync(
+    /// <returns>Tupla com (SasUrl, BlobKey, Error)</returns>
+    Task<(string? SasUrl, string? BlobKey, string? Error)> GetBlobSasUrlAsync(
         int companyId,
         int cubeId,
         int projectId,

@@ -569,7 +569,7 @@ public class ExcelFileServiceOptimized
 
                 // Mapeia para SheetInfo. O ID é o índice (0, 1, 2...) pois os métodos de leitura preferem Index.
                 var sheets = sheetNames
-                    .Select((name, index) => new SheetInfo
+                    .Select((name, index) => new MeasureApi.Models.SheetInfo
                     {
                         SheetId = index.ToString(), // Usamos índice como ID para facilitar a leitura depois
                         Name = name

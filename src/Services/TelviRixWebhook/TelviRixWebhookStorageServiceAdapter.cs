@@ -42,7 +42,7 @@ public class TelviRixWebhookStorageServiceAdapter : ITelviRixWebhookStorageServi
         var container = GetContainer();
         var prefix = BuildPrefix(tenantId, projectId, cubeId);
         var result = new List<string>();
-        await foreach (var blobItem in container.GetBlobsAsync(prefix: prefix))
+        await foreach (var blobItem in container.GetBlobsAsync(new Azure.Storage.Blobs.Models.GetBlobsOptions { Prefix = prefix }))
         {
             result.Add(blobItem.Name);
         }
@@ -77,7 +77,7 @@ public class TelviRixWebhookStorageServiceAdapter : ITelviRixWebhookStorageServi
         var container = GetContainer();
         var prefix = BuildPrefix(tenantId, projectId, cubeId);
         Azure.Storage.Blobs.Models.BlobItem? latest = null;
-        await foreach (var blobItem in container.GetBlobsAsync(prefix: prefix))
+        await foreach (var blobItem in container.GetBlobsAsync(new Azure.Storage.Blobs.Models.GetBlobsOptions { Prefix = prefix }))
         {
             // A blob without LastModified counts as oldest. The strict comparison keeps the first
             // listed blob when two share a timestamp.
@@ -102,7 +102,7 @@ public class TelviRixWebhookStorageServiceAdapter : ITelviRixWebhookStorageServi
         var prefix = BuildPrefix(tenantId, projectId, cubeId);
         var deleted = 0;
 
-        await foreach (var blobItem in client.GetBlobsAsync(prefix: prefix))
+        await foreach (var blobItem in client.GetBlobsAsync(new Azure.Storage.Blobs.Models.GetBlobsOptions { Prefix = prefix }))
         {
             var blobClient = client.GetBlobClient(blobItem.Name);
             // A blob removed between listing and deletion yields false instead of throwing, so the
