@@ -11,9 +11,8 @@ public interface IDataFetcherFactory
     /// Obtém o fetcher apropriado para o tipo de conexão especificado.
     /// </summary>
     /// <param name="connectionType">Tipo de conexão</param>
-    /// <returns>Fetcher correspondente</returns>
-    /// <exception cref="NotSupportedException">Se não existir fetcher para o tipo especificado</exception>
-    IDataFetcher GetFetcher(ConnectionType connectionType);
+    /// <returns>Fetcher correspondente, ou null se não existir fetcher para o tipo especificado</returns>
+    IDataFetcher? GetFetcher(ConnectionType connectionType);
     
     /// <summary>
     /// Verifica se existe um fetcher para o tipo de conexão.
