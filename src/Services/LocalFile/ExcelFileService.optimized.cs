@@ -118,8 +118,8 @@ public class ExcelFileServiceOptimized
                     for (int i = 0; i < chunk.Length; i++)
                     {
                         var rowDict = chunk[i];
-                        // Extrai apenas chaves válidas (não vazias)
-                        var detectedCols = rowDict.Keys.Where(k => !string.IsNullOrEmpty(k)).ToList();
+                        // Extrai apenas chaves com valor (MiniExcel dá chaves também às linhas vazias)
+                        var detectedCols = rowDict.Where(kv => !string.IsNullOrEmpty(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value?.ToString())).Select(kv => kv.Key).ToList();
 
                         if (detectedCols.Count > 0)
                         {
@@ -457,7 +457,7 @@ public class ExcelFileServiceOptimized
                 {
                     if (headers == null)
                     {
-                        var rawHeaders = row.Keys.Where(k => !string.IsNullOrEmpty(k)).ToList();
+                        var rawHeaders = row.Where(kv => !string.IsNullOrEmpty(kv.Key) && !string.IsNullOrWhiteSpace(kv.Value?.ToString())).Select(kv => kv.Key).ToList();
                         if (rawHeaders.Count == 0) continue;
 
                         int minColIdx = rawHeaders.Min(GetColumnIndex);
