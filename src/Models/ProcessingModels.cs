@@ -67,6 +67,19 @@ public class ProcessingOptions
 /// </summary>
 public class ApiConfig
 {
+    /// <summary>
+    /// Tenant da plataforma (primeiro nível do caminho dos arquivos de webhook)
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("tenantId")]
+    [JsonPropertyName("tenantId")]
+    public int? TenantId { get; set; }
+
+    /// <summary>
+    /// Projeto da plataforma (segundo nível do caminho dos arquivos de webhook)
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("projectId")]
+    [JsonPropertyName("projectId")]
+    public int? ProjectId { get; set; }
 }
 
 /// <summary>
