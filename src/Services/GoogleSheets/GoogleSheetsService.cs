@@ -211,8 +211,8 @@ public class GoogleSheetsService : IGoogleSheetsService
                         "Primeira página recebida: {RowCount} linhas. Primeira linha tem {ColCount} colunas. Primeira célula: {FirstCell} (tipo: {FirstCellType})",
                         pageData.Count,
                         pageData[0]?.Count ?? 0,
-                        pageData[0]?[0],
-                        pageData[0]?[0]?.GetType().Name ?? "null"
+                        pageData[0]?.FirstOrDefault(),
+                        pageData[0]?.FirstOrDefault()?.GetType().Name ?? "null"
                     );
                 }
 
@@ -448,7 +448,8 @@ public class GoogleSheetsService : IGoogleSheetsService
             catch (Exception ex)
             {
                 // Verifica se \u00e9 erro recuper\u00e1vel (429 Too Many Requests, erros de servidor ou limite de cota)
-                bool isRecoverable = ex.Message.Contains("429") || 
+                var status = (ex as Google.GoogleApiException)?.HttpStatusCode;
+                bool isRecoverable = status == System.Net.HttpStatusCode.TooManyRequests || 
                                      ex.Message.Contains("500") || 
                                      ex.Message.Contains("503") ||
                                      (ex.Message.Contains("403") && (ex.Message.Contains("rate limit", StringComparison.OrdinalIgnoreCase) || 
@@ -456,7 +457,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                                                                      ex.Message.Contains("userRateLimitExceeded", StringComparison.OrdinalIgnoreCase)));
 
                 // Erro de token expirado ou inv\u00e1lido n\u00e3o \u00e9 recuper\u00e1vel por retry normal
-                bool isAuthError = ex.Message.Contains("401") || 
+                bool isAuthError = status == System.Net.HttpStatusCode.Unauthorized || 
                                    (ex.Message.Contains("403") && ex.Message.Contains("invalid_token"));
 
                 // Authentication errors are checked before the retry decision, so a 401 is never
