@@ -478,6 +478,11 @@ public class ApiService : IApiService
                 queryParams[auth.TokenPlacement.ParamName!] = prefix + preRequestToken;
             }
         }
+        if (auth?.Type == AuthenticationType.ApiKey && auth.Placement == ApiKeyPlacement.Query &&
+            !string.IsNullOrEmpty(auth.ApiKey) && !string.IsNullOrEmpty(auth.ParamName))
+        {
+            queryParams[auth.ParamName] = auth.ApiKey;
+        }
 
         // Build URL
         var url = baseUrl.TrimEnd('/');
@@ -597,8 +602,8 @@ public class ApiService : IApiService
             case AuthenticationType.ApiKey:
                 if (!string.IsNullOrEmpty(authentication.ApiKey) && !string.IsNullOrEmpty(authentication.ParamName))
                 {
-                    // An API key with query placement is not added anywhere in the code shown;
-                    // only header and body placements are handled.
+                    // Query placement is added to the URL in BuildRequestConfig and body placement
+                    // in BuildBody; cookie placement is not handled.
                     if (authentication.Placement == ApiKeyPlacement.Header)
                     {
                         result[authentication.ParamName] = authentication.ApiKey;
@@ -689,8 +694,8 @@ public class ApiService : IApiService
         // Handle form data
         if (bodyFormat == BodyFormat.Form)
         {
-            // The configured body text is not used for the form format; only the API key, if any,
-            // is sent.
+            // The configured body text is sent as-is (already "a=1&b=2"), followed by the API key
+            // when it is placed in the body.
             var formParams = new Dictionary<string, string>();
 
             if (authentication?.Type == AuthenticationType.ApiKey && 
@@ -702,7 +707,7 @@ public class ApiService : IApiService
             }
 
             return string.Join("&", formParams.Select(p => 
-                $"{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value)}"));
+                $"{Uri.EscapeDataString(p.Key)}={Uri.EscapeDataString(p.Value)}").Prepend(finalBody));
         }
 
         // Bodies in other formats are sent as the trimmed text, without any API key.
