@@ -31,10 +31,9 @@ public class FieldProcessor : IFieldProcessor
     private readonly FormulaEvaluator _formulaEvaluator;
     
     // Cache de contexto
-    private int _lastFieldsHash;
     /// <summary>
-    /// Shared across calls on this instance, so concurrent ProcessRows calls with different field
-    /// lists can overwrite each other's context.
+    /// Último contexto montado, com a chave dos campos de que saiu; chave e contexto são trocados
+    /// juntos numa única referência, então chamadas concorrentes nunca misturam um com o outro.
     /// </summary>
     private PreparedBatchContext? _cachedContext;
 
@@ -104,6 +103,7 @@ public class FieldProcessor : IFieldProcessor
 
     private class PreparedBatchContext
     {
+        public string Key { get; set; } = string.Empty;
         public FastField[] RegularFields { get; set; } = Array.Empty<FastField>();
         public FastField[] SortedCalculatedFields { get; set; } = Array.Empty<FastField>();
         public HashSet<string> CircularFields { get; set; } = new();
@@ -128,7 +128,7 @@ public class FieldProcessor : IFieldProcessor
             return new RowsProcessResult { Rows = new List<Dictionary<string, object?>>(), Errors = new List<FormulaErrorDto>() };
         }
 
-        // The context is reused when the field list has the same hash, so per-row work only reads
+        // The context is reused when the field list has the same key, so per-row work only reads
         // precomputed arrays.
         var context = GetOrUpdateContext(fields);
         var processedRows = new Dictionary<string, object?>[rows.Count];
@@ -266,18 +266,19 @@ public class FieldProcessor : IFieldProcessor
 
     private PreparedBatchContext GetOrUpdateContext(List<CubeFieldDto> fields)
     {
-        // Cheap hash of count and total name length: two different field lists with the same count
-        // and name lengths reuse the stale context, and selection or formula changes are not seen.
-        var fieldsHash = fields.Count * 31 + fields.Sum(f => f.Name?.Length ?? 0);
+        // Key of everything the context is built from: name, selection, type, formula and relationship.
+        var fieldsKey = string.Join("\u001e", fields.Select(f =>
+            $"{f.Name}\u001f{f.IsSelected}\u001f{f.FieldValueType}\u001f{f.FieldCommonType}\u001f{f.GetEffectiveFormula()}\u001f{f.RelationshipField != null}"));
         
         // Cache simples
-        if (_cachedContext != null && _lastFieldsHash == fieldsHash)
+        var cached = _cachedContext;
+        if (cached != null && cached.Key == fieldsKey)
         {
-            return _cachedContext;
+            return cached;
         }
 
         // Recria contexto
-        var ctx = new PreparedBatchContext();
+        var ctx = new PreparedBatchContext { Key = fieldsKey };
         var regularList = new List<FastField>(fields.Count);
         var calculatedCandidates = new List<CubeFieldDto>(fields.Count);
 
@@ -322,7 +323,6 @@ public class FieldProcessor : IFieldProcessor
             }
         }
 
-        _lastFieldsHash = fieldsHash;
         _cachedContext = ctx;
         return ctx;
     }

@@ -1,0 +1,50 @@
+using MeasureApi.Models;
+using MeasureApi.Services.Processing;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace MeasureApi.Tests.Processing;
+
+public class FieldProcessorTests
+{
+    private static CubeFieldDto Field(string name, string? formula = null) => new() { Id = name, Name = name, IsSelected = true, Formula = formula };
+
+    [Fact]
+    public void CalculatedFields_ReadRowValuesAndEarlierCalculatedValues_AndReportFailures()
+    {
+        var processor = new FieldProcessor(NullLogger<FieldProcessor>.Instance);
+        var rows = new List<Dictionary<string, object?>> { new() { ["preco"] = 2.5, ["quantidade"] = 4 } };
+        var fields = new List<CubeFieldDto>
+        {
+            Field("Total Mais Um", "${Total} + 1"),
+            Field("Preço"), Field("Quantidade"),
+            Field("Total", "[preco] * ${Quantidade}"),
+            Field("Caro", "[total] > 5"),
+            Field("Falha", "[inexistente] + 1"),
+            Field("Por Zero", "[preco] / 0"),
+        };
+
+        var result = processor.ProcessRows(rows, fields);
+
+        var row = result.Rows[0];
+        Assert.Equal(10.0, Convert.ToDouble(row["total"]));
+        Assert.Equal(11.0, Convert.ToDouble(row["total_mais_um"]));
+        Assert.Equal(true, row["caro"]);
+        Assert.Null(row["falha"]);
+        Assert.Null(row["por_zero"]);
+        Assert.Equal(new[] { "falha", "por_zero" }, result.Errors.Select(e => e.FieldName).Order());
+        Assert.Contains("inexistente", result.Errors.Single(e => e.FieldName == "falha").Error);
+    }
+
+    [Fact]
+    public void SecondCubeWithSameNameLengths_IsProcessedWithItsOwnFields()
+    {
+        var processor = new FieldProcessor(NullLogger<FieldProcessor>.Instance);
+        var row = new Dictionary<string, object?> { ["id"] = 1, ["nome"] = "Ana", ["data"] = "2025-01-10" };
+
+        processor.ProcessRows(new() { row }, new() { Field("id"), Field("nome") });
+        var second = processor.ProcessRows(new() { row }, new() { Field("id"), Field("data") });
+
+        Assert.Equal(new[] { "data", "id" }, second.Rows[0].Keys.Order());
+        Assert.Equal("2025-01-10", second.Rows[0]["data"]);
+    }
+}
