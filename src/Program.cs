@@ -68,6 +68,7 @@ public class Program
         builder.Services.AddTransient<FirebirdDatabaseEngine>();
         builder.Services.AddTransient<SapHanaDatabaseEngine>();
         builder.Services.AddTransient<IFieldProcessor, FieldProcessor>();
+        builder.Services.AddTransient<IMeasureProcessor, MeasureProcessor>();
         builder.Services.AddTransient<IRelationshipJoiner, RelationshipJoiner>();
         builder.Services.AddTransient<ICubeProcessingPipeline, CubeProcessingPipeline>();
 

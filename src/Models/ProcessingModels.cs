@@ -18,6 +18,42 @@ public class CubeProcessResponse
     [Newtonsoft.Json.JsonProperty("error")]
     [JsonPropertyName("error")]
     public string? Error { get; set; }
+
+    /// <summary>
+    /// Linhas processadas do cubo (null quando DoNotSendCubeRawData)
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("data")]
+    [JsonPropertyName("data")]
+    public List<Dictionary<string, object?>>? Data { get; set; }
+
+    /// <summary>
+    /// Valores das medidas por período e categoria
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("measuresData")]
+    [JsonPropertyName("measuresData")]
+    public List<MeasureDataDto>? MeasuresData { get; set; }
+
+    [Newtonsoft.Json.JsonProperty("warnings")]
+    [JsonPropertyName("warnings")]
+    public List<ProcessingWarningDto>? Warnings { get; set; }
+
+    /// <summary>
+    /// Erros na avaliação das fórmulas dos campos calculados
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("formulaErrors")]
+    [JsonPropertyName("formulaErrors")]
+    public List<FormulaErrorDto>? FormulaErrors { get; set; }
+
+    /// <summary>
+    /// Tempo gasto para obter os dados, em milissegundos
+    /// </summary>
+    [Newtonsoft.Json.JsonProperty("timeToGetData")]
+    [JsonPropertyName("timeToGetData")]
+    public double TimeToGetData { get; set; }
+
+    [Newtonsoft.Json.JsonProperty("fromCache")]
+    [JsonPropertyName("fromCache")]
+    public bool FromCache { get; set; }
 }
 
 /// <summary>

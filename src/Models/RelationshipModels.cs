@@ -19,6 +19,12 @@ public class RelationshipJoinInfo
     /// Nome do campo na tabela relacionada.
     /// </summary>
     public string RelatedFieldName { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Nome normalizado do campo de relacionamento: chave da linha principal que recebe o registro
+    /// relacionado (ex.: "cliente", lido depois como "cliente.nome").
+    /// </summary>
+    public string TargetFieldName { get; set; } = string.Empty;
 }
 
 /// <summary>
