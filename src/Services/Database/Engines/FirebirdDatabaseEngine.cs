@@ -149,7 +149,7 @@ namespace MeasureApi.Services.Database.Engines
         /// <summary>
         /// Maps Firebird column type to JavaScript type
         /// </summary>
-        protected override (string sqlType, string jsType) GetColumnTypeInfo(System.Data.IDataReader reader, int columnIndex)
+        protected override (string typeName, string jsType) GetColumnTypeInfo(System.Data.IDataReader reader, int columnIndex)
         {
             try
             {

@@ -259,7 +259,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
     /// Any failure reading the type name falls back to ("unknown", "string") rather than failing
     /// the column.
     /// </summary>
-    protected override (string? mydbtype, string mydbjstype) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string? typeName, string jsType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {

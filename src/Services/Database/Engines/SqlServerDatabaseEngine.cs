@@ -141,7 +141,7 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
     }
     
 
-    protected override (string? mydbtype, string mydbjstype) GetColumnTypeInfo(IDataReader reader, int columnIndex)
+    protected override (string? typeName, string jsType) GetColumnTypeInfo(IDataReader reader, int columnIndex)
     {
         try
         {
