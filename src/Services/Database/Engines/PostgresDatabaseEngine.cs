@@ -123,7 +123,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         try
         {
             string typeName = reader.GetDataTypeName(columnIndex);
-            string jsType = MeasureApi.Services.Database.Mappings.PostgresTypeMapping.MapToJsType(typeName);
+            string jsType = MeasureApi.Services.Database.Mappings.PostgresTypeMapping.MapToJsType(((NpgsqlDataReader)reader).GetPostgresType(columnIndex).InternalName);
             return (typeName, jsType);
         }
         catch
