@@ -13,10 +13,17 @@ public class MeasureApiFactory : WebApplicationFactory<Program>
 {
     public string PipeName { get; } = "measure-test-" + Guid.NewGuid().ToString("N")[..8];
 
+    /// <summary>
+    /// Azurite, as .ci/services.sh starts it and exports it.
+    /// </summary>
+    public static readonly string BlobConnectionString = Environment.GetEnvironmentVariable("AppConfiguration__AzureBlobStorageCN")
+        ?? "DefaultEndpointsProtocol=http;AccountName=devstoreaccount1;AccountKey=Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==;BlobEndpoint=http://127.0.0.1:10000/devstoreaccount1";
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Development");
         builder.UseSetting("NamedPipe:PipeName", PipeName);
+        builder.UseSetting("AppConfiguration:AzureBlobStorageCN", BlobConnectionString);
     }
 
     /// <summary>
