@@ -259,7 +259,8 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
         string distinctQuery = dbType switch
         {
             DatabaseType.SQLServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField),
-            DatabaseType.PostgreSQL or DatabaseType.MySQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
+            DatabaseType.PostgreSQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
+            DatabaseType.MySQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField, "`"),
             DatabaseType.OracleDB => BuildOracleDistinctQuery(ctes, mainQuery, valueField, labelField),
             DatabaseType.Firebird => BuildFirebirdDistinctQuery(ctes, mainQuery, valueField, labelField),
             DatabaseType.SAPHANA => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
@@ -287,12 +288,12 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
     }
 
     /// <summary>
-    /// Constrói query DISTINCT padrão (PostgreSQL, MySQL, etc.)
+    /// Constrói query DISTINCT padrão (PostgreSQL, MySQL, etc.); MySQL passa a crase como aspas de identificador
     /// </summary>
-    private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField)
+    private string BuildStandardDistinctQuery(string ctes, string mainQuery, string valueField, string labelField, string quote = "\"")
     {
         // Formato: SELECT DISTINCT "valueField" AS value, "labelField" AS label FROM (query) AS _sub_query_for_distinct LIMIT N
-        var distinctQuery = $"SELECT DISTINCT \"{valueField}\" AS value, \"{labelField}\" AS label FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
+        var distinctQuery = $"SELECT DISTINCT {quote}{valueField}{quote} AS value, {quote}{labelField}{quote} AS label FROM ({mainQuery}) AS _sub_query_for_distinct LIMIT {MaxResults}";
 
         // Adicionar CTEs na frente se existirem
         if (!string.IsNullOrEmpty(ctes))
