@@ -1,0 +1,95 @@
+using System.Data.Common;
+using System.Net;
+using System.Text.Json;
+using MySql.Data.MySqlClient;
+using Npgsql;
+
+namespace MeasureApi.Tests.Http;
+
+/// <summary>
+/// /api/cubeprocessor/get-distinct-filter-values on database cubes (PostgreSQL, MariaDB), a LocalFile
+/// cube, and a request missing a field.
+/// </summary>
+[Collection("MeasureApi")]
+public class DistinctFilterValuesTests(MeasureApiFactory api)
+{
+    private const string Path = "/api/cubeprocessor/get-distinct-filter-values";
+
+    private static List<(string Value, string Label)> Pairs(JsonElement body)
+    {
+        Assert.True(body.GetProperty("success").GetBoolean(), body.ToString());
+        return body.GetProperty("data").EnumerateArray()
+            .Select(p => (p.GetProperty("value").ToString(), p.GetProperty("label").GetString()!)).ToList();
+    }
+
+    /// <summary>
+    /// k_venda holds 300 rows, each of 150 codes twice with its name: the answer stops at 100 pairs.
+    /// Unpooled: MySqlDatabaseEngine leaves its pooled sessions read-only, which DatabaseSchemaFixture
+    /// would then draw.
+    /// </summary>
+    [Theory]
+    [InlineData("PostgreSQL", 5432)]
+    [InlineData("MySQL", 3306)]
+    public async Task DatabaseCube_GivesTheDistinctCodeNamePairs(string type, int port)
+    {
+        var cs = $"Server=127.0.0.1;Port={port};Database=measure_test;User ID=measure;Password=measure;Pooling=false";
+        using (DbConnection connection = type == "MySQL" ? new MySqlConnection(cs) : new NpgsqlConnection(cs))
+        {
+            connection.Open();
+            foreach (var sql in new[] { "DROP TABLE IF EXISTS k_venda", "CREATE TABLE k_venda (codigo INT, nome VARCHAR(10))",
+                "INSERT INTO k_venda VALUES " + string.Join(",", Enumerable.Range(0, 300).Select(i => $"({i % 150}, 'N{i % 150}')")) })
+            {
+                using var cmd = connection.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        var (status, body) = await api.PostAsync(Path, $$"""
+            {"cube": {"id": {{port}}, "name": "Vendas", "query": "SELECT codigo, nome FROM k_venda ORDER BY codigo;"},
+             "profile": {"id": "k{{port}}", "connectionType": "Database", "dbConnectionSettings": {"databaseType": "{{type}}", "connectionString": "{{cs}}"} },
+             "valueField": "codigo", "labelField": "nome"}
+            """);
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        var pairs = Pairs(body);
+        Assert.Equal(100, pairs.Count);
+        Assert.Equal(100, pairs.Select(p => p.Value).Distinct().Count());
+        Assert.All(pairs, p => Assert.Equal("N" + p.Value, p.Label));
+    }
+
+    [Fact]
+    public async Task LocalFileCube_GivesTheDistinctPairsOfTheRows()
+    {
+        var dir = Directory.CreateTempSubdirectory("k_distinct_").FullName;
+        var csv = System.IO.Path.Combine(dir, "vendas.csv");
+        File.WriteAllText(csv, "Código;Cliente;Valor\n1;Ana;10\n2;Bia;5\n1;Ana;7\n");
+        try
+        {
+            var (_, body) = await api.PostAsync(Path, $$"""
+                {"cube": {"id": 1, "name": "Vendas", "generalBusinessIntegratorCubeFields": [
+                   {"id": "1", "name": "Código", "isSelected": true, "fieldValueType": "Text"},
+                   {"id": "2", "name": "Cliente", "isSelected": true, "fieldValueType": "Text"}]},
+                 "profile": {"id": "k1", "connectionType": "LocalFile", "localFileConnectionSettings": {"filePath": {{JsonSerializer.Serialize(csv)}}, "fileType": "csv"} },
+                 "valueField": "Código", "labelField": "Cliente"}
+                """);
+
+            Assert.Equal([("1", "Ana"), ("2", "Bia")], Pairs(body));
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    [Fact]
+    public async Task MissingLabelField_IsRefused()
+    {
+        var (_, body) = await api.PostAsync(Path, """
+            {"cube": {"id": 1, "name": "x"}, "profile": {"connectionType": "LocalFile"}, "valueField": "codigo"}
+            """);
+
+        Assert.False(body.GetProperty("success").GetBoolean());
+        Assert.Equal("ValueField e LabelField são obrigatórios", body.GetProperty("error").GetString());
+    }
+}
