@@ -710,8 +710,9 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
     /// </summary>
     private string SanitizeFieldName(string fieldName)
     {
-        // Remover espaços e caracteres especiais, manter apenas letras, números e underscore
-        return new string(fieldName.Where(c => char.IsLetterOrDigit(c) || c == '_').ToArray());
+        // Remover espaços e caracteres especiais, manter apenas letras, números, underscore e os
+        // separadores de caminhos aninhados ('.' e '>')
+        return new string(fieldName.Where(c => char.IsLetterOrDigit(c) || c == '_' || c == '.' || c == '>').ToArray());
     }
 
     /// <summary>
