@@ -6,9 +6,9 @@ using Microsoft.Extensions.DependencyInjection;
 namespace MeasureApi.Tests.Database;
 
 /// <summary>
-/// The registrations Program.cs makes for the database service and its engines (Program.cs is not
-/// in the build yet). CacheService does not exist yet either: ICacheService resolves to null, which
-/// DatabaseService accepts.
+/// The registrations Program.cs makes for the database service and its engines, for the rule tests
+/// and the schema fixture, which need an engine without the HTTP host. ICacheService resolves to
+/// null, which DatabaseService accepts.
 /// </summary>
 internal static class DatabaseTestServices
 {
