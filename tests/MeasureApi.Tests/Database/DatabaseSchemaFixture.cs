@@ -20,7 +20,8 @@ public sealed class DatabaseSchemaFixture
         {
             var settings = Settings(server);
             var cs = DatabaseEngineFactory.Get(settings.DatabaseType, DatabaseTestServices.Provider).BuildConnectionString(settings);
-            using DbConnection connection = server switch { "pg" => new NpgsqlConnection(cs), "mysql" => new MySqlConnection(cs), _ => new FbConnection(cs) };
+            // Unpooled for MariaDB: MySqlDatabaseEngine leaves its pooled sessions read-only.
+            using DbConnection connection = server switch { "pg" => new NpgsqlConnection(cs), "mysql" => new MySqlConnection(cs + ";Pooling=false"), _ => new FbConnection(cs) };
             connection.Open();
             foreach (var sql in Script(server))
             {
