@@ -2,16 +2,17 @@ using System.Data.Common;
 using System.Net;
 using System.Text.Json;
 using MySql.Data.MySqlClient;
+using MeasureApi.Tests.Api;
 using Npgsql;
 
 namespace MeasureApi.Tests.Http;
 
 /// <summary>
 /// /api/cubeprocessor/get-distinct-filter-values on database cubes (PostgreSQL, MariaDB), a LocalFile
-/// cube, and a request missing a field.
+/// cube, an API cube's nested path, and a request missing a field.
 /// </summary>
 [Collection("MeasureApi")]
-public class DistinctFilterValuesTests(MeasureApiFactory api)
+public class DistinctFilterValuesTests(MeasureApiFactory api, LoopbackApi server) : IClassFixture<LoopbackApi>
 {
     private const string Path = "/api/cubeprocessor/get-distinct-filter-values";
 
@@ -80,6 +81,15 @@ public class DistinctFilterValuesTests(MeasureApiFactory api)
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    [Fact]
+    public async Task ApiCube_FollowsNestedPaths()
+    {
+        var cube = ApiCubeTests.Cube(server.BaseUrl, "\"urlPath\":\"/open?bare=1\"");
+        var (_, body) = await api.PostAsync(Path, cube[..cube.LastIndexOf('}')] + ",\"valueField\":\"info > city\",\"labelField\":\"info.city\"}");
+
+        Assert.Equal([("Rio", "Rio")], Pairs(body));
     }
 
     [Fact]
