@@ -1281,7 +1281,7 @@ public class ApiService : IApiService
     /// <summary>
     /// Convert JsonElement to native C# object
     /// </summary>
-    private object? ConvertJsonElement(JsonElement element)
+    internal static object? ConvertJsonElement(JsonElement element)
     {
         switch (element.ValueKind)
         {

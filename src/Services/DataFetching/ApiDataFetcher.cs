@@ -74,41 +74,16 @@ public class ApiDataFetcher : BaseDataFetcher, IDataFetcher
         request.Cube?.GeneralBusinessIntegratorEndpoint ?? request.Profile?.ApiConnectionSettings?.Endpoint;
 
     /// <summary>
-    /// Troca os JsonElement que ainda restam nos registros por valores simples, como o
-    /// ApiService.ConvertJsonElement (números viram double); objetos viram dicionários e listas
-    /// viram listas, mantidos aninhados para os caminhos de campo.
+    /// Troca os JsonElement que ainda restam nos registros por valores simples, pelo
+    /// ApiService.ConvertJsonElement; objetos e listas continuam aninhados para os caminhos de campo.
     /// </summary>
-    private static object? ToPlainValue(object? value)
+    private static object? ToPlainValue(object? value) => value switch
     {
-        switch (value)
-        {
-            case JsonElement { ValueKind: JsonValueKind.Object } element:
-                var dict = new Dictionary<string, object?>();
-                foreach (var prop in element.EnumerateObject())
-                {
-                    dict[prop.Name] = ToPlainValue(prop.Value);
-                }
-                return dict;
-            case JsonElement { ValueKind: JsonValueKind.Array } element:
-                return element.EnumerateArray().Select(item => ToPlainValue(item)).ToList();
-            case JsonElement element:
-                return element.ValueKind switch
-                {
-                    JsonValueKind.String => element.GetString(),
-                    JsonValueKind.Number => element.GetDouble(),
-                    JsonValueKind.True => true,
-                    JsonValueKind.False => false,
-                    JsonValueKind.Null => null,
-                    _ => element.GetRawText()
-                };
-            case Dictionary<string, object?> nested:
-                return nested.ToDictionary(kv => kv.Key, kv => ToPlainValue(kv.Value));
-            case List<object?> list:
-                return list.Select(ToPlainValue).ToList();
-            default:
-                return value;
-        }
-    }
+        JsonElement element => ApiService.ConvertJsonElement(element),
+        Dictionary<string, object?> nested => nested.ToDictionary(kv => kv.Key, kv => ToPlainValue(kv.Value)),
+        List<object?> list => list.Select(ToPlainValue).ToList(),
+        _ => value
+    };
 
     /// <summary>
     /// Endpoint, URL e parâmetros formam a chave, sem headers, autenticação nem o token do

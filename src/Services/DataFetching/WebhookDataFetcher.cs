@@ -1,5 +1,6 @@
 using System.Text.Json;
 using MeasureApi.Models;
+using MeasureApi.Services.Api;
 using MeasureApi.Services.TelviRixWebhook;
 
 namespace MeasureApi.Services.DataFetching;
@@ -53,7 +54,7 @@ public class WebhookDataFetcher : BaseDataFetcher, IDataFetcher
         using var document = JsonDocument.Parse(json);
         var root = document.RootElement;
         var records = (root.ValueKind == JsonValueKind.Array ? root.EnumerateArray().ToList() : new List<JsonElement> { root })
-            .Select(ConvertJsonObject)
+            .Select(element => (Dictionary<string, object?>)ApiService.ConvertJsonElement(element)!)
             .ToList();
 
         var fields = records.SelectMany(r => r.Keys).Distinct().ToList();
@@ -70,31 +71,6 @@ public class WebhookDataFetcher : BaseDataFetcher, IDataFetcher
             Rows = rows,
             TimeToGetData = elapsed
         };
-    }
-
-    /// <summary>
-    /// Converte o JSON em valores simples; objetos viram dicionários e listas viram listas, para os
-    /// caminhos de campo aninhados.
-    /// </summary>
-    private static object? ConvertJsonElement(JsonElement element) => element.ValueKind switch
-    {
-        JsonValueKind.Object => ConvertJsonObject(element),
-        JsonValueKind.Array => element.EnumerateArray().Select(ConvertJsonElement).ToList(),
-        JsonValueKind.String => element.GetString(),
-        JsonValueKind.Number => element.TryGetInt64(out var l) ? (object)l : element.GetDouble(),
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
-        _ => null
-    };
-
-    private static Dictionary<string, object?> ConvertJsonObject(JsonElement element)
-    {
-        var dict = new Dictionary<string, object?>();
-        foreach (var prop in element.EnumerateObject())
-        {
-            dict[prop.Name] = ConvertJsonElement(prop.Value);
-        }
-        return dict;
     }
 
     /// <summary>
