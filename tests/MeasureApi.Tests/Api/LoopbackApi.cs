@@ -6,8 +6,8 @@ namespace MeasureApi.Tests.Api;
 
 /// <summary>
 /// Servidor HTTP dos testes em 127.0.0.1 (porta livre). Cinco registros em páginas de dois sob
-/// data.items (page, offset ou cursor; "next" e "nextLink" apontam a próxima); com ?bare=1, todos
-/// num array na raiz. /secure exige uma das credenciais dos testes, /login devolve o token no body
+/// data.items (page, offset ou cursor; "next", "nextLink" e o header Link apontam a próxima); com
+/// ?from=data, o registro do mês dessa data; com ?bare=1, todos num array na raiz. /secure exige uma das credenciais dos testes, /login devolve o token no body
 /// e /fail responde 500.
 /// </summary>
 public sealed class LoopbackApi : IAsyncLifetime
@@ -33,6 +33,7 @@ public sealed class LoopbackApi : IAsyncLifetime
         var (path, q, auth) = (ctx.Request.Path.Value, ctx.Request.Query, ctx.Request.Headers.Authorization.ToString());
         if (path == "/login")
         {
+            ctx.Response.Headers["X-Token"] = "tok-1";
             await ctx.Response.WriteAsJsonAsync(new { auth = new { token = "tok-1" } });
             return;
         }
@@ -51,8 +52,16 @@ public sealed class LoopbackApi : IAsyncLifetime
             await ctx.Response.WriteAsJsonAsync(Records);
             return;
         }
+        if (q.ContainsKey("from"))
+        {
+            // Date-range windows of one month: the record of that month's number.
+            var month = DateTime.Parse(q["from"]!, System.Globalization.CultureInfo.InvariantCulture).Month;
+            await ctx.Response.WriteAsJsonAsync(new { data = new { items = Records.Skip(month - 1).Take(1) } });
+            return;
+        }
         var start = q.ContainsKey("page") ? (int.Parse(q["page"]!) - 1) * 2 : int.Parse(q["offset"].FirstOrDefault() ?? q["cursor"].FirstOrDefault() ?? "0");
         var next = start + 2 < Records.Length ? $"{start + 2}" : null;
+        if (next != null) ctx.Response.Headers.Link = $"</open?cursor={next}>; rel=\"next\"";
         await ctx.Response.WriteAsJsonAsync(new { data = new { items = Records.Skip(start).Take(2) }, next, nextLink = next == null ? null : $"/open?cursor={next}" });
     }
 

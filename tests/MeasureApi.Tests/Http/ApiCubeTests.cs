@@ -34,6 +34,8 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
     [InlineData("\"urlPath\":\"/open\",\"dataExtractionPath\":\"data.items\",\"paginationSettings\":{\"type\":\"OffsetLimit\",\"offsetParamName\":\"offset\",\"limitParamName\":\"limit\",\"limitValue\":2}")]
     [InlineData("\"urlPath\":\"/open\",\"dataExtractionPath\":\"data.items\",\"paginationSettings\":{\"type\":\"Cursor\",\"cursorParamName\":\"cursor\",\"nextCursorPath\":\"next\"}")]
     [InlineData("\"urlPath\":\"/open\",\"dataExtractionPath\":\"data.items\",\"paginationSettings\":{\"type\":\"LinkInBody\",\"nextLinkPath\":\"nextLink\"}")]
+    [InlineData("\"urlPath\":\"/open\",\"dataExtractionPath\":\"data.items\",\"paginationSettings\":{\"type\":\"LinkInHeader\"}")]
+    [InlineData("\"urlPath\":\"/open\",\"dataExtractionPath\":\"data.items\",\"paginationSettings\":{\"type\":\"DateRange\",\"startDateParamName\":\"from\",\"endDateParamName\":\"to\",\"initialDate\":\"2024-01-01\",\"endDate\":\"2024-05-31\"}")]
     [InlineData("\"urlPath\":\"/open?bare=1\"")]
     public async Task Pages_AreJoined_WithNestedValuesUnderTheirFields(string endpoint)
     {
@@ -46,6 +48,8 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
 
     [Theory]
     [InlineData("\"authentication\":{\"type\":\"Basic\",\"username\":\"u\",\"password\":\"p\"}")]
+    [InlineData("\"authentication\":{\"type\":\"Bearer\",\"token\":\"tok-1\"}")]
+    [InlineData("\"authentication\":{\"type\":\"OAuth2\",\"authenticatedResponse\":{\"accessToken\":\"tok-1\"}}")]
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"X-Api-Key\",\"placement\":\"Header\"}")]
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Query\"}")]
     [InlineData("\"method\":\"POST\",\"bodyFormat\":\"Form\",\"body\":\"kind=all\",\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Body\"}")]
@@ -70,6 +74,19 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
 
         Assert.Equal(2, first.GetProperty("data").GetArrayLength());
         Assert.True(second.GetProperty("fromCache").GetBoolean(), second.ToString());
+    }
+
+    [Fact]
+    public async Task PreRequest_TokenTakenFromAResponseHeader()
+    {
+        var global = $$"""
+            "authentication":{"type":"PreRequest","preRequestUrl":"{{_server.BaseUrl}}/login","tokenExtraction":{"source":"Header","path":"X-Token"},
+             "tokenPlacement":{"target":"Header","paramName":"Authorization","prefix":"Bearer "} }
+            """;
+
+        var body = await Process(Page, global, "pre-header");
+
+        Assert.Equal(2, body.GetProperty("data").GetArrayLength());
     }
 
     [Fact]
