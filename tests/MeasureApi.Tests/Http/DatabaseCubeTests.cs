@@ -30,7 +30,7 @@ public class DatabaseCubeTests : IClassFixture<DatabaseSchemaFixture>, IDisposab
         {
           "cube": {
             "id": 40, "name": "Funcionarios",
-            "query": "SELECT id, name, dept_id, salary, CAST('2024-01-15' AS DATE) AS dia FROM b_emp ORDER BY id",
+            "query": "SELECT id, name, dept_id, salary, CAST('2024-01-05' AS DATE) AS dia FROM b_emp ORDER BY id",
             "generalBusinessIntegratorCubeFields": [
               {"id": "1", "name": "id", "isSelected": true, "fieldValueType": "Number"},
               {"id": "2", "name": "name", "isSelected": true},
@@ -72,7 +72,7 @@ public class DatabaseCubeTests : IClassFixture<DatabaseSchemaFixture>, IDisposab
     {
         var answer = await Process(Cube(server, "p" + server, forceRefresh: true, related: false));
 
-        var day = "\"dia\":\"2024-01-15T00:00:00\"";
+        var day = "\"dia\":\"2024-01-05T00:00:00\"";
         Assert.Equal($$"""
             [{"id":1,"name":"e1","dept_id":1,"salary":10,{{day}},"bonus":20},{"id":2,"name":"e2","dept_id":1,"salary":null,{{day}},"bonus":null},{"id":3,"name":"e3","dept_id":1,"salary":30,{{day}},"bonus":60},{"id":4,"name":"e4","dept_id":1,"salary":40,{{day}},"bonus":80},{"id":5,"name":"e5","dept_id":2,"salary":50,{{day}},"bonus":100}]
             """, answer.GetProperty("data").GetRawText());
