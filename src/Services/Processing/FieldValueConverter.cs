@@ -61,6 +61,10 @@ public static class FieldValueConverter
         // Remove espaços e caracteres especiais comuns
         var cleaned = value.Replace(" ", "").Replace("R$", "").Replace("$", "");
 
+        // Vírgula sem ponto é separador decimal ("2,5" → 2.5)
+        if (!cleaned.Contains('.'))
+            cleaned = cleaned.Replace(',', '.');
+
         // Tenta parse direto
         if (double.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out var result))
             return result;

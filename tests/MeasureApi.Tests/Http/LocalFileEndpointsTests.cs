@@ -17,7 +17,7 @@ public class LocalFileEndpointsTests : IDisposable
     public LocalFileEndpointsTests(MeasureApiFactory api)
     {
         _api = api;
-        File.WriteAllText(Path.Combine(_dir, "vendas.csv"), "Nome;Valor;;nome\nAna;12.5;x;a1\nBia;7;;\n;;;\nCaio;3;y;c1\n");
+        File.WriteAllText(Path.Combine(_dir, "vendas.csv"), "Nome;Valor;;nome;Taxa\nAna;12.5;x;a1;2,5\nBia;7;;;R$ 1,75\n;;;;\nCaio;3;y;c1;0,5\n");
         File.WriteAllText(Path.Combine(_dir, "clientes.csv"), "Cliente,Cidade\n\"Silva, Ana\",Recife\nBia,Natal\nCaio,Belém\n");
 
         using var wb = new XLWorkbook();
@@ -94,11 +94,11 @@ public class LocalFileEndpointsTests : IDisposable
     [Fact]
     public async Task Process_LocalFileCubes_TypeSelectedFields_StopAtTheLimit_AndReadTheChosenSheetFromItsStartCell()
     {
-        var csv = await Ok("/api/cubeprocessor/process", Cube("vendas.csv", "csv", "null", 2, "Nome", "Valor:Number", "column3", "nome_2"));
+        var csv = await Ok("/api/cubeprocessor/process", Cube("vendas.csv", "csv", "null", 2, "Nome", "Valor:Number", "column3", "nome_2", "Taxa:Number"));
         var xlsx = await Ok("/api/cubeprocessor/process", Cube("vendas.xlsx", "xlsx", "null", null, "Nome", "Data:Date"));
         var shifted = await Ok("/api/cubeprocessor/process", Cube("vendas.xlsx", "xlsx", """{"sheetId": "1", "startCell": "C3"}""", null, "Nome", "Valor:Number"));
 
-        Assert.Equal("""[{"nome":"Ana","valor":12.5,"column3":"x","nome_2":"a1"},{"nome":"Bia","valor":7,"column3":null,"nome_2":null}]""", Rows(csv));
+        Assert.Equal("""[{"nome":"Ana","valor":12.5,"column3":"x","nome_2":"a1","taxa":2.5},{"nome":"Bia","valor":7,"column3":null,"nome_2":null,"taxa":1.75}]""", Rows(csv));
         Assert.Equal("""[{"nome":"Ana","data":"2024-03-05T00:00:00"},{"nome":"Bia","data":"2024-03-06T00:00:00"},{"nome":"Caio","data":"2024-03-07T00:00:00"}]""", Rows(xlsx));
         // From C3 on, only the Valor column is read.
         Assert.Equal("""[{"nome":null,"valor":1},{"nome":null,"valor":2}]""", Rows(shifted));
