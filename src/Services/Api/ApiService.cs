@@ -603,10 +603,14 @@ public class ApiService : IApiService
                 if (!string.IsNullOrEmpty(authentication.ApiKey) && !string.IsNullOrEmpty(authentication.ParamName))
                 {
                     // Query placement is added to the URL in BuildRequestConfig and body placement
-                    // in BuildBody; cookie placement is not handled.
+                    // in BuildBody; cookie placement goes in the Cookie header.
                     if (authentication.Placement == ApiKeyPlacement.Header)
                     {
                         result[authentication.ParamName] = authentication.ApiKey;
+                    }
+                    else if (authentication.Placement == ApiKeyPlacement.Cookie)
+                    {
+                        result["Cookie"] = $"{authentication.ParamName}={authentication.ApiKey}";
                     }
                 }
                 break;

@@ -39,7 +39,7 @@ public sealed class LoopbackApi : IAsyncLifetime
         }
         var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
         var allowed = path == "/open" || auth == "Bearer tok-1" || auth == "Basic dTpw" /* u:p */ ||
-            ctx.Request.Headers["X-Api-Key"] == "k1" || q["api_key"] == "k1" ||
+            ctx.Request.Headers["X-Api-Key"] == "k1" || q["api_key"] == "k1" || ctx.Request.Cookies["api_key"] == "k1" ||
             (form != null && form["api_key"] == "k1" && form["kind"] == "all");
         if (path == "/fail" || !allowed)
         {

@@ -52,6 +52,7 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
     [InlineData("\"authentication\":{\"type\":\"OAuth2\",\"authenticatedResponse\":{\"accessToken\":\"tok-1\"}}")]
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"X-Api-Key\",\"placement\":\"Header\"}")]
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Query\"}")]
+    [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Cookie\"}")]
     [InlineData("\"method\":\"POST\",\"bodyFormat\":\"Form\",\"body\":\"kind=all\",\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Body\"}")]
     public async Task Credentials_AreSentWhereConfigured(string global)
     {
