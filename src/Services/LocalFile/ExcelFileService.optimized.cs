@@ -442,8 +442,7 @@ public class ExcelFileServiceOptimized
 
                 int currentRow = 0;
                 int addedRows = 0;
-                // The skip counts every row after the header, including empty ones, while the page
-                // fills only with rows that have data.
+                // The skip counts only rows with data, as the page does, so pages never overlap.
                 int skip = pageNumber * pageSize;
 
                 var actualStartingCell = string.IsNullOrWhiteSpace(startingCell) ? "A1" : startingCell;
@@ -486,7 +485,6 @@ public class ExcelFileServiceOptimized
                         continue;
                     }
 
-                    if (currentRow < skip) { currentRow++; continue; }
                     if (addedRows >= pageSize) break;
 
                     var rowData = new List<object?>();
@@ -506,12 +504,11 @@ public class ExcelFileServiceOptimized
                         rowData.Add(val);
                     }
 
-                    if (rowHasData)
+                    if (rowHasData && currentRow++ >= skip)
                     {
                         pageRows.Add(rowData);
                         addedRows++;
                     }
-                    currentRow++;
                 }
 
                 // A sheet with no header row still succeeds, with empty headers and null totals.

@@ -25,6 +25,7 @@ public class LocalFileEndpointsTests : IDisposable
         {
             new object[] { "Nome", "Valor", "Data" },
             new object[] { "Ana", 10, "05/03/2024" },
+            new object[] { "", "", "" },
             new object[] { "Bia", 20, "06/03/2024" },
             new object[] { "Caio", 30, "07/03/2024" },
         });
@@ -84,10 +85,11 @@ public class LocalFileEndpointsTests : IDisposable
     public async Task GetSheetPage_GivesHeadersOnePageAndTotals()
     {
         // The date column left out: untyped, its text is read as a date in the current culture.
+        // The xlsx total counts every row of the sheet, the blank one too.
         string Summary(JsonElement a) => $"{a.GetProperty("headers").GetRawText()} {JsonSerializer.Serialize(a.GetProperty("rows").EnumerateArray().Select(r => r.EnumerateArray().Take(2)), Relaxed)} {a.GetProperty("totalRows")}x{a.GetProperty("totalCols")}";
 
         Assert.Equal("""["cliente","cidade"] [["Caio","Belém"]] 3x2""", Summary(await Page("clientes.csv", "csv", 0, 1, 2)));
-        Assert.Equal("""["nome","valor","data"] [["Caio",30]] 3x3""", Summary(await Page("vendas.xlsx", "xlsx", 0, 1, 2)));
+        Assert.Equal("""["nome","valor","data"] [["Caio",30]] 4x3""", Summary(await Page("vendas.xlsx", "xlsx", 0, 1, 2)));
         Assert.StartsWith("""["nome","valor"] [["x",1],["y",2]] """, Summary(await Page("vendas.xlsx", "xlsx", 1, 0, 10)));
     }
 
