@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -44,7 +45,15 @@ public class KeyValueListJsonConverter : System.Text.Json.Serialization.JsonConv
                         {
                             var propName = reader.GetString()?.ToLowerInvariant();
                             reader.Read();
-                            var propValue = reader.GetString() ?? "";
+                            var propValue = reader.TokenType switch
+                            {
+                                JsonTokenType.String => reader.GetString() ?? "",
+                                JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
+                                JsonTokenType.True => "true",
+                                JsonTokenType.False => "false",
+                                JsonTokenType.Null => "",
+                                _ => SkipValue(ref reader)
+                            };
 
                             if (propName == "key")
                                 item.Key = propValue;
@@ -72,7 +81,7 @@ public class KeyValueListJsonConverter : System.Text.Json.Serialization.JsonConv
                     var propValue = reader.TokenType switch
                     {
                         JsonTokenType.String => reader.GetString() ?? "",
-                        JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(),
+                        JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
                         JsonTokenType.True => "true",
                         JsonTokenType.False => "false",
                         JsonTokenType.Null => "",
@@ -150,7 +159,7 @@ public class KeyValueListNewtonsoftConverter : Newtonsoft.Json.JsonConverter<Lis
             var obj = JObject.Load(reader);
             foreach (var prop in obj.Properties())
             {
-                result.Add(new KeyValueDto { Key = prop.Name, Value = prop.Value?.ToString() ?? "" });
+                result.Add(new KeyValueDto { Key = prop.Name, Value = (prop.Value as JValue)?.ToString(CultureInfo.InvariantCulture) ?? prop.Value?.ToString() ?? "" });
             }
         }
 

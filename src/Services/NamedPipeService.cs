@@ -72,9 +72,9 @@ public class NamedPipeService : INamedPipeService
                 // does not dispose a pipe that is still in use.
                 pipeServer = null;
                 // Fire-and-forget: the loop goes straight back to create a new instance, which
-                // MaxAllowedServerInstances allows. Faults inside the handler are logged there and
-                // never reach this loop.
-                _ = Task.Run(async () => await HandleClientAsync(connectedPipe), token);
+                // MaxAllowedServerInstances allows. Faults inside the handler are logged and answered
+                // there and never reach this loop.
+                _ = Task.Run(async () => await HandleClientAsync(connectedPipe));
             }
             catch (OperationCanceledException)
             {
@@ -101,15 +101,19 @@ public class NamedPipeService : INamedPipeService
     /// </summary>
     private async Task HandleClientAsync(NamedPipeServerStream pipeServer)
     {
+        // The reader and writer both wrap the same stream, and disposing either one also
+        // disposes the pipe when this method leaves, after the catch has answered an error.
+        using var reader = new StreamReader(pipeServer, Encoding.UTF8);
+        using var writer = new StreamWriter(pipeServer, Encoding.UTF8) { AutoFlush = true };
         try
         {
-            // The reader and writer both wrap the same stream, and disposing either one also
-            // disposes the pipe when this method leaves.
-            using var reader = new StreamReader(pipeServer, Encoding.UTF8);
-            using var writer = new StreamWriter(pipeServer, Encoding.UTF8) { AutoFlush = true };
-
-            // Lê a requisição
-            var jsonRequest = await reader.ReadToEndAsync();
+            // Lê um valor JSON inteiro, sem esperar o fim do stream: o cliente pode manter o pipe
+            // aberto à espera da resposta
+            using var jsonReader = new Newtonsoft.Json.JsonTextReader(reader)
+                { CloseInput = false, DateParseHandling = Newtonsoft.Json.DateParseHandling.None };
+            var jsonRequest = await jsonReader.ReadAsync()
+                ? (await Newtonsoft.Json.Linq.JToken.LoadAsync(jsonReader)).ToString(Newtonsoft.Json.Formatting.None)
+                : null;
 
             // An empty request gets no reply. The client only sees the pipe disconnect.
             if (string.IsNullOrEmpty(jsonRequest))
@@ -148,6 +152,12 @@ public class NamedPipeService : INamedPipeService
         catch (Exception ex)
         {
             _logger.LogError(ex, "Erro ao processar requisição do Named Pipe");
+            try
+            {
+                // O cliente recebe o erro na linha de resposta, se ainda estiver conectado
+                await writer.WriteLineAsync(Newtonsoft.Json.JsonConvert.SerializeObject(new { success = false, error = ex.Message }));
+            }
+            catch { }
         }
         finally
         {

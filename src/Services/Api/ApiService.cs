@@ -4,6 +4,7 @@ using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using System.Collections;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -379,7 +380,7 @@ public class ApiService : IApiService
                     h.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)).Value 
                     ?? "application/json";
                     
-                request.Content = new StringContent(body, Encoding.UTF8, requestContentType);
+                request.Content = new StringContent(body, Encoding.UTF8, MediaTypeHeaderValue.Parse(requestContentType));
             }
 
             _logger.LogDebug("Executing {Method} {Url}", method, url?.Split('?')[0]);
@@ -658,7 +659,7 @@ public class ApiService : IApiService
             try
             {
                 // A JSON body that is an array or a scalar fails to deserialize to a dictionary
-                // and falls through to the GraphQL wrapping below.
+                // and is sent as-is below; only text that is not JSON is wrapped as GraphQL.
                 var parsedBody = JsonSerializer.Deserialize<Dictionary<string, object>>(finalBody, _jsonOptions);
                 
                 // Add API key in body if needed
@@ -672,6 +673,10 @@ public class ApiService : IApiService
                 }
 
                 return JsonSerializer.Serialize(parsedBody);
+            }
+            catch (JsonException) when (finalBody[0] is '[' or '"' or '-' || char.IsDigit(finalBody[0]))
+            {
+                return finalBody;
             }
             catch
             {
@@ -1309,8 +1314,8 @@ public class ApiService : IApiService
                 return element.GetString();
 
             case JsonValueKind.Number:
-                // All numbers become double, so integers beyond 2^53 lose precision.
-                return element.GetDouble();
+                // Integers stay long, so ids beyond 2^53 keep every digit; other numbers become double.
+                return element.TryGetInt64(out var integer) ? integer : (object)element.GetDouble();
 
             case JsonValueKind.True:
                 return true;

@@ -77,13 +77,13 @@ public class GoogleSheetsService : IGoogleSheetsService
             }
 
             // Cria o serviço do Google Sheets com Bearer token
-            var service = CreateSheetsService(tokens);
+            using var service = CreateSheetsService(tokens);
 
             // Converte o startCell para \u00edndice num\u00e9rico
             var (headerStartCol, headerRowIndex) = ParseCellRef(startCell);
 
             // Buscar cabe\u00e7alho separadamente para saber quantas colunas temos
-            var headerRange = $"'{sheetName}'!{headerRowIndex + 1}:{headerRowIndex + 1}";
+            var headerRange = $"'{sheetName.Replace("'", "''")}'!{headerRowIndex + 1}:{headerRowIndex + 1}";
             var headerRequest = service.Spreadsheets.Values.Get(spreadsheetId, headerRange);
 
             var headerResponse = await CallSheetsApiWithRetryAsync(headerRequest.ExecuteAsync);
@@ -150,7 +150,7 @@ public class GoogleSheetsService : IGoogleSheetsService
             var columnEnd = ToColumnName(columnCount);
 
             // Lê os dados sem cabe\u00e7alho para contar as linhas
-            var dataRange = $"'{sheetName}'!A{headerRowIndex + 2}:{columnEnd}";
+            var dataRange = $"'{sheetName.Replace("'", "''")}'!A{headerRowIndex + 2}:{columnEnd}";
             var dataCountRequest = service.Spreadsheets.Values.Get(spreadsheetId, dataRange);
             dataCountRequest.ValueRenderOption = SpreadsheetsResource.ValuesResource.GetRequest.ValueRenderOptionEnum.UNFORMATTEDVALUE;
 
@@ -195,7 +195,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                 // read as 2–25001, 25002–50001 and 50002–60001, and the last page is clamped to
                 // lastRow.
                 int currentEndRow = Math.Min(currentStartRow + PAGE_SIZE - 1, lastRow);
-                var pageDataRange = $"'{sheetName}'!A{currentStartRow}:{columnEnd}{currentEndRow}";
+                var pageDataRange = $"'{sheetName.Replace("'", "''")}'!A{currentStartRow}:{columnEnd}{currentEndRow}";
                 
                 var pageRequest = service.Spreadsheets.Values.Get(spreadsheetId, pageDataRange);
                 pageRequest.ValueRenderOption = SpreadsheetsResource.ValuesResource.GetRequest.ValueRenderOptionEnum.UNFORMATTEDVALUE;
@@ -594,7 +594,7 @@ public class GoogleSheetsService : IGoogleSheetsService
             var rangesToCheck = new List<string>();
             for (int rowOffset = 0; rowOffset < rowsToCheck; rowOffset++)
             {
-                rangesToCheck.Add($"'{sheetName}'!{(headerRowIndex + 2 + rowOffset)}:{(headerRowIndex + 2 + rowOffset)}");
+                rangesToCheck.Add($"'{sheetName.Replace("'", "''")}'!{(headerRowIndex + 2 + rowOffset)}:{(headerRowIndex + 2 + rowOffset)}");
             }
             
             var formatRequest = service.Spreadsheets.Get(spreadsheetId);

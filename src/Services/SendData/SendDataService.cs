@@ -333,11 +333,16 @@ namespace MeasureApi.Services.SendData
                     };
 
                     // Related cubes are fetched without a pre-request token.
-                    var (success, data, _) = await FetchCubeDataAsync(cubeToFetch, apiConfig);
+                    var (success, data, error) = await FetchCubeDataAsync(cubeToFetch, apiConfig);
 
                     if (success && data != null)
                     {
                         result[cubeId] = data;
+                    }
+                    else
+                    {
+                        // Como no processamento, o cubo principal segue sem os dados deste cubo
+                        _logger.LogWarning("Erro ao buscar cubo relacionado {CubeId}: {Error}", cubeId, error);
                     }
                 }
                 catch (Exception ex)

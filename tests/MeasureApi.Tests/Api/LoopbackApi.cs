@@ -14,7 +14,7 @@ public sealed class LoopbackApi : IAsyncLifetime
 {
     private static readonly object[] Records =
     {
-        new { id = 1, info = new { city = "Rio" } }, new { id = 2 }, new { id = 3 }, new { id = 4 }, new { id = 5, tags = new[] { "x" } }
+        new { id = 1, info = new { city = "Rio" } }, new { id = 2, tags = 9007199254740993 }, new { id = 3 }, new { id = 4 }, new { id = 5, tags = new[] { "x" } }
     };
 
     private readonly WebApplication _app;

@@ -42,7 +42,7 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
         var body = await Process(endpoint);
 
         Assert.True(body.GetProperty("success").GetBoolean(), body.ToString());
-        Assert.Equal("""[{"id":1,"info_city":["Rio"],"tags":null},{"id":2,"info_city":null,"tags":null},{"id":3,"info_city":null,"tags":null},"""
+        Assert.Equal("""[{"id":1,"info_city":["Rio"],"tags":null},{"id":2,"info_city":null,"tags":9007199254740993},{"id":3,"info_city":null,"tags":null},"""
             + """{"id":4,"info_city":null,"tags":null},{"id":5,"info_city":null,"tags":"x"}]""", body.GetProperty("data").GetRawText());
     }
 
@@ -54,6 +54,7 @@ public class ApiCubeTests : IClassFixture<LoopbackApi>
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Query\"}")]
     [InlineData("\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Cookie\"}")]
     [InlineData("\"method\":\"POST\",\"bodyFormat\":\"Form\",\"body\":\"kind=all\",\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Body\"}")]
+    [InlineData("\"method\":\"POST\",\"bodyFormat\":\"Form\",\"body\":\"kind=all\",\"headers\":{\"Content-Type\":\"application/x-www-form-urlencoded; charset=utf-8\"},\"authentication\":{\"type\":\"ApiKey\",\"apiKey\":\"k1\",\"paramName\":\"api_key\",\"placement\":\"Body\"}")]
     public async Task Credentials_AreSentWhereConfigured(string global)
     {
         var body = await Process(Page, global);

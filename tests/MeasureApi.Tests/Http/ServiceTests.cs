@@ -80,11 +80,12 @@ public class ServiceTests : IDisposable
         var path = Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + _api.PipeName);
         for (var i = 0; !File.Exists(path) && i < 50; i++) await Task.Delay(100);
         await socket.ConnectAsync(new UnixDomainSocketEndPoint(path));
+        // The client keeps its end open while it waits for the answer.
         await socket.SendAsync(Encoding.UTF8.GetBytes(CsvCube(2)));
-        socket.Shutdown(SocketShutdown.Send);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var answer = new MemoryStream();
         var buffer = new byte[8192];
-        for (int n; (n = await socket.ReceiveAsync(buffer)) > 0;) answer.Write(buffer, 0, n);
+        for (int n; (n = await socket.ReceiveAsync(buffer, SocketFlags.None, timeout.Token)) > 0;) answer.Write(buffer, 0, n);
         answer.Position = 0;
         var pipe = JsonDocument.Parse((await new StreamReader(answer, Encoding.UTF8).ReadLineAsync())!).RootElement;
 

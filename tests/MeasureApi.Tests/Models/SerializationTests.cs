@@ -14,6 +14,7 @@ public class SerializationTests
     {
         """{"headers": [{"key": "X-Api", "value": "1"}, {"key": "", "value": "ignorado"}, {"key": "Accept", "value": "json"}]}""",
         """{"headers": {"X-Api": "1", "Accept": "json"}}""",
+        """{"headers": [{"key": "X-Api", "value": 1}, {"key": "Accept", "value": "json"}]}""",
     };
 
     [Theory]
