@@ -45,15 +45,7 @@ public class KeyValueListJsonConverter : System.Text.Json.Serialization.JsonConv
                         {
                             var propName = reader.GetString()?.ToLowerInvariant();
                             reader.Read();
-                            var propValue = reader.TokenType switch
-                            {
-                                JsonTokenType.String => reader.GetString() ?? "",
-                                JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
-                                JsonTokenType.True => "true",
-                                JsonTokenType.False => "false",
-                                JsonTokenType.Null => "",
-                                _ => SkipValue(ref reader)
-                            };
+                            var propValue = ReadValue(ref reader);
 
                             if (propName == "key")
                                 item.Key = propValue;
@@ -78,15 +70,7 @@ public class KeyValueListJsonConverter : System.Text.Json.Serialization.JsonConv
                 {
                     var propName = reader.GetString() ?? "";
                     reader.Read();
-                    var propValue = reader.TokenType switch
-                    {
-                        JsonTokenType.String => reader.GetString() ?? "",
-                        JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
-                        JsonTokenType.True => "true",
-                        JsonTokenType.False => "false",
-                        JsonTokenType.Null => "",
-                        _ => SkipValue(ref reader)
-                    };
+                    var propValue = ReadValue(ref reader);
                     if (!string.IsNullOrEmpty(propName))
                         result.Add(new KeyValueDto { Key = propName, Value = propValue });
                 }
@@ -95,6 +79,19 @@ public class KeyValueListJsonConverter : System.Text.Json.Serialization.JsonConv
 
         return result.Count > 0 ? result : null;
     }
+
+    /// <summary>
+    /// Valor como texto, nos dois formatos: números na cultura invariante; objetos e arrays viram "".
+    /// </summary>
+    private static string ReadValue(ref Utf8JsonReader reader) => reader.TokenType switch
+    {
+        JsonTokenType.String => reader.GetString() ?? "",
+        JsonTokenType.Number => reader.TryGetInt64(out var l) ? l.ToString() : reader.GetDouble().ToString(CultureInfo.InvariantCulture),
+        JsonTokenType.True => "true",
+        JsonTokenType.False => "false",
+        JsonTokenType.Null => "",
+        _ => SkipValue(ref reader)
+    };
 
     private static string SkipValue(ref Utf8JsonReader reader)
     {
