@@ -46,5 +46,11 @@ public class FieldProcessorTests
 
         Assert.Equal(new[] { "data", "id" }, second.Rows[0].Keys.Order());
         Assert.Equal("2025-01-10", second.Rows[0]["data"]);
+
+        // Só a fórmula ou só a seleção muda
+        processor.ProcessRows(new() { row }, new() { Field("id"), Field("dobro", "[id] * 2") });
+        Assert.Equal(3.0, Convert.ToDouble(processor.ProcessRows(new() { row }, new() { Field("id"), Field("dobro", "[id] * 3") }).Rows[0]["dobro"]));
+        var unselected = new CubeFieldDto { Id = "dobro", Name = "dobro", Formula = "[id] * 3" };
+        Assert.False(processor.ProcessRows(new() { row }, new() { Field("id"), unselected }).Rows[0].ContainsKey("dobro"));
     }
 }
