@@ -133,10 +133,11 @@ public static class FieldValueConverter
         try
         {
             // Out-of-range numbers are still accepted when they land in years 1900 to 2200, so
-            // small values like 100 become dates in 1900.
+            // small values like 100 become dates in 1900; a fraction of a day below one is a time
+            // (0.5 = 12:00 on 30/12/1899), as spreadsheets store times.
             var dt = DateTime.FromOADate(serialDate);
-            // Valida se é data razoável moderna (1900-2200)
-            if (dt.Year >= 1900 && dt.Year <= 2200)
+            // Valida se é data razoável moderna (1900-2200) ou hora
+            if ((dt.Year >= 1900 && dt.Year <= 2200) || (serialDate >= 0 && serialDate < 1))
             {
                 return dt;
             }

@@ -12,11 +12,12 @@ public class FieldProcessorTests
     public void CalculatedFields_ReadRowValuesAndEarlierCalculatedValues_AndReportFailures()
     {
         var processor = new FieldProcessor(NullLogger<FieldProcessor>.Instance);
-        var rows = new List<Dictionary<string, object?>> { new() { ["preco"] = 2.5, ["quantidade"] = 4 } };
+        var rows = new List<Dictionary<string, object?>> { new() { ["preco"] = 2.5, ["quantidade"] = 4, ["hora"] = 0.5 } };
         var fields = new List<CubeFieldDto>
         {
             Field("Total Mais Um", "${Total} + 1"),
             Field("Preço"), Field("Quantidade"),
+            new() { Id = "Hora", Name = "Hora", IsSelected = true, FieldValueType = FieldValueType.Time },
             Field("Total", "[preco] * ${Quantidade}"),
             Field("Caro", "[total] > 5"),
             Field("Falha", "[inexistente] + 1"),
@@ -33,6 +34,8 @@ public class FieldProcessorTests
         Assert.Null(row["por_zero"]);
         Assert.Equal(new[] { "falha", "por_zero" }, result.Errors.Select(e => e.FieldName).Order());
         Assert.Contains("inexistente", result.Errors.Single(e => e.FieldName == "falha").Error);
+        // Hora guardada como fração do dia, como nas planilhas
+        Assert.Equal(new TimeSpan(12, 0, 0), Assert.IsType<DateTime>(row["hora"]).TimeOfDay);
     }
 
     [Fact]
