@@ -259,8 +259,9 @@ public class FieldProcessor : IFieldProcessor
     {
         // Usa ProcessRows internamente
         var res = ProcessRows(new List<Dictionary<string, object?>> { row }, fields);
-        // Rows[0] is safe only because the single-row list is non-empty; the rowIndex argument is
-        // not used, so reported RowIndex is always 0.
+        // Rows[0] is safe only because the single-row list is non-empty; the errors carry the
+        // caller's rowIndex instead of the 0 of the single-row list.
+        foreach (var error in res.Errors) error.RowIndex = rowIndex;
         return new RowProcessResult { Item = res.Rows[0], Errors = res.Errors };
     }
 

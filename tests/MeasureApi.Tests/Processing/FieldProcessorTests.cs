@@ -36,6 +36,7 @@ public class FieldProcessorTests
         Assert.Contains("inexistente", result.Errors.Single(e => e.FieldName == "falha").Error);
         // Hora guardada como fração do dia, como nas planilhas
         Assert.Equal(new TimeSpan(12, 0, 0), Assert.IsType<DateTime>(row["hora"]).TimeOfDay);
+        Assert.Equal(new[] { 7, 7 }, processor.ProcessRow(rows[0], fields, 7).Errors.Select(e => e.RowIndex));
     }
 
     [Fact]
