@@ -110,13 +110,12 @@ public class FieldProcessor : IFieldProcessor
     }
 
     /// <summary>
-    /// The evaluator gets the logger only if it happens to also be an
-    /// ILogger&lt;FormulaEvaluator&gt;; otherwise it receives null.
+    /// The evaluator logs through this processor's logger.
     /// </summary>
     public FieldProcessor(ILogger<FieldProcessor> logger)
     {
         _logger = logger;
-        _formulaEvaluator = new FormulaEvaluator(logger as ILogger<FormulaEvaluator>);
+        _formulaEvaluator = new FormulaEvaluator(logger);
     }
 
     private const int MaxFormulaErrors = 5000;

@@ -12,9 +12,9 @@ public class FormulaEvaluator
 {
     private static readonly Regex ReferencePattern = new(@"\$\{([^}]+)\}|\[([^\]]+)\]", RegexOptions.Compiled);
 
-    private readonly ILogger<FormulaEvaluator>? _logger;
+    private readonly ILogger? _logger;
 
-    public FormulaEvaluator(ILogger<FormulaEvaluator>? logger)
+    public FormulaEvaluator(ILogger? logger)
     {
         _logger = logger;
     }
