@@ -828,8 +828,8 @@ public class MeasureProcessor : IMeasureProcessor
         // Original measures can have multiple filters
         foreach (var filter in filters)
         {
-            // A filter with no items is skipped rather than matching every row, so a list holding
-            // only empty filters rejects every row.
+            // A filter with no items is skipped rather than matching every row; a list holding
+            // only empty filters lets every row through (see the return below).
             if (filter.FilterItems == null || filter.FilterItems.Count == 0)
             {
                 continue;
@@ -857,9 +857,9 @@ public class MeasureProcessor : IMeasureProcessor
             }
         }
 
-        // Filters is never empty here because the caller returns early on an empty list, so this
-        // always returns false.
-        return (filters.Count == 0, warnings);
+        // No filter matched: the row passes only when every filter had no items, so a list of
+        // empty filters leaves the measure unfiltered.
+        return (filters.All(f => f.FilterItems == null || f.FilterItems.Count == 0), warnings);
     }
 
     private static bool IsNullOrEmptyFilterLookupValue(object? v)
@@ -1142,6 +1142,14 @@ public class MeasureProcessor : IMeasureProcessor
         // Try numeric conversion
         var rowNumeric = ConvertToDouble(rowValue);
         var lookupNumeric = ConvertToDouble(filterValue);
+
+        // Dates do not read as numbers, so greater/smaller compares them by their ticks
+        if (IsNumericOrDateComparison(comparisonType) && !(rowNumeric.HasValue && lookupNumeric.HasValue) &&
+            TryParseDate(rowValue) is DateTime rowDate && TryParseDate(filterValue) is DateTime lookupDate)
+        {
+            rowNumeric = rowDate.Ticks;
+            lookupNumeric = lookupDate.Ticks;
+        }
 
         return comparisonType switch
         {

@@ -38,6 +38,11 @@ public class CubeProcessingPipelineTests
                 {
                     new() { Id = 1, Name = "Vendas por cliente", DataFieldName = "Data", GroupFieldName = "cliente.nome",
                         ValueFieldName = "Total", AggregationType = (int)AggregationType.Sum },
+                    new() { Id = 2, Name = "Depois de 15/01", DataFieldName = "Data", GroupFieldName = "cliente.nome",
+                        ValueFieldName = "Total", AggregationType = (int)AggregationType.Sum, Filters = new() { new() { FilterItems = new()
+                        { new() { ValueFieldName = "Data", ComparisonType = ComparisonType.Bigger, Value = "2025-01-15" } } } } },
+                    new() { Id = 3, Name = "Filtro vazio", DataFieldName = "Data", GroupFieldName = "cliente.nome",
+                        ValueFieldName = "Total", AggregationType = (int)AggregationType.Sum, Filters = new() { new() { FilterItems = new() } } },
                 },
             },
             Profile = new ProfileConnectionConfig(),
@@ -68,9 +73,14 @@ public class CubeProcessingPipelineTests
         Assert.Equal(12.5, response.TimeToGetData);
         Assert.True(response.FromCache);
         Assert.Empty(response.FormulaErrors!);
-        var monthly = response.MeasuresData!.Single(m => m.Period == EReportPeriod.Mensal).Categories;
+        Dictionary<string, SortedDictionary<string, double>> Monthly(int id) =>
+            response.MeasuresData!.Single(m => m.Id == id && m.Period == EReportPeriod.Mensal).Categories;
+        var monthly = Monthly(1);
         Assert.Equal(new Dictionary<string, double> { ["2025-01-01"] = 20, ["2025-02-01"] = 9 }, monthly["Ana"]);
         Assert.Equal(new Dictionary<string, double> { ["2025-01-01"] = 5 }, monthly["Bia"]);
+        Assert.Equal(new Dictionary<string, double> { ["2025-02-01"] = 9 }, Monthly(2)["Ana"]);
+        Assert.Equal(new Dictionary<string, double> { ["2025-01-01"] = 5 }, Monthly(2)["Bia"]);
+        Assert.Equal(monthly["Ana"], Monthly(3)["Ana"]);
         if (doNotSendCubeRawData)
         {
             Assert.Null(response.Data);
