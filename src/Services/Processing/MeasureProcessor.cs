@@ -713,11 +713,9 @@ public class MeasureProcessor : IMeasureProcessor
             
             foreach (var key in row.Keys)
             {
-                // The first key that contains the name, ignoring case, is used, so a short name
-                // can match an unrelated column; names over 4 characters also match on all but
-                // their last 4 characters.
-                if (key.Contains(searchFieldName, StringComparison.OrdinalIgnoreCase) ||
-                    (searchFieldName.Length > 4 && key.Contains(searchFieldName.Substring(0, searchFieldName.Length - 4), StringComparison.OrdinalIgnoreCase)))
+                // Only a key equal to the name, ignoring case, is used, so an unrelated column
+                // that merely contains part of the name never supplies the category.
+                if (key.Equals(searchFieldName, StringComparison.OrdinalIgnoreCase))
                 {
                     matchingKey = key;
                     break;
