@@ -634,12 +634,8 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        // Adicionar TOP após SELECT
-        var topQuery = System.Text.RegularExpressions.Regex.Replace(
-            query,
-            @"\bSELECT\b",
-            $"SELECT TOP {200}",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Adicionar TOP após o primeiro SELECT do nível 0 (depois de DISTINCT)
+        var topQuery = DatabaseQueryHelpers.AddTopAfterFirstSelect(query, 200);
 
         // Se já tem ORDER BY, mantê-lo
         if (System.Text.RegularExpressions.Regex.IsMatch(query, @"\bORDER\s+BY\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -687,11 +683,8 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return System.Text.RegularExpressions.Regex.Replace(
-            query,
-            @"\bSELECT\b",
-            $"SELECT FIRST {200}",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Só no primeiro SELECT do nível 0, não nas subqueries
+        return DatabaseQueryHelpers.AddFirstSkipAfterFirstSelect(query, 200, skip: 0);
     }
 
     private string ApplySapHanaLimit(string query)
