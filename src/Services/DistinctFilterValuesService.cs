@@ -326,8 +326,9 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
     /// </summary>
     private string BuildFirebirdDistinctQuery(string ctes, string mainQuery, string valueField, string labelField)
     {
-        // Firebird: SELECT DISTINCT FIRST N value FROM (query principal)
-        var distinctQuery = $"SELECT DISTINCT FIRST {MaxResults} {valueField} AS value, {labelField} AS label FROM ({mainQuery}) AS _sub_query_for_distinct";
+        // Firebird: SELECT FIRST N DISTINCT value FROM (query principal); FIRST vem antes de DISTINCT,
+        // VALUE é palavra reservada (apelidos entre aspas) e um nome não começa com '_'
+        var distinctQuery = $"SELECT FIRST {MaxResults} DISTINCT {valueField} AS \"value\", {labelField} AS \"label\" FROM ({mainQuery}) AS sub_query_for_distinct";
 
         // Adicionar CTEs na frente se existirem
         if (!string.IsNullOrEmpty(ctes))

@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Net;
 using System.Text.Json;
+using FirebirdSql.Data.FirebirdClient;
 using MySql.Data.MySqlClient;
 using MeasureApi.Tests.Api;
 using Npgsql;
@@ -8,7 +9,7 @@ using Npgsql;
 namespace MeasureApi.Tests.Http;
 
 /// <summary>
-/// /api/cubeprocessor/get-distinct-filter-values on database cubes (PostgreSQL, MariaDB), a LocalFile
+/// /api/cubeprocessor/get-distinct-filter-values on database cubes (PostgreSQL, MariaDB, Firebird), a LocalFile
 /// cube, an API cube's nested path, and a request missing a field.
 /// </summary>
 [Collection("MeasureApi")]
@@ -24,21 +25,28 @@ public class DistinctFilterValuesTests(MeasureApiFactory api, LoopbackApi server
     }
 
     /// <summary>
-    /// k_venda holds 300 rows, each of 150 codes twice with its name: the answer stops at 100 pairs.
+    /// k_venda holds 600 rows, each of 200 codes three times in a row with its name: the answer stops
+    /// at 100 pairs (the first 200 rows hold only 67 codes).
     /// Unpooled: MySqlDatabaseEngine leaves its pooled sessions read-only, which DatabaseSchemaFixture
     /// would then draw.
     /// </summary>
     [Theory]
     [InlineData("PostgreSQL", 5432)]
     [InlineData("MySQL", 3306)]
+    [InlineData("Firebird", 3050)]
     public async Task DatabaseCube_GivesTheDistinctCodeNamePairs(string type, int port)
     {
-        var cs = $"Server=127.0.0.1;Port={port};Database=measure_test;User ID=measure;Password=measure;Pooling=false";
-        using (DbConnection connection = type == "MySQL" ? new MySqlConnection(cs) : new NpgsqlConnection(cs))
+        var cs = type == "Firebird"
+            ? "DataSource=127.0.0.1;Port=3050;Database=/var/lib/firebird/3.0/data/measure_test.fdb;User=SYSDBA;Password=masterkey"
+            : $"Server=127.0.0.1;Port={port};Database=measure_test;User ID=measure;Password=measure;Pooling=false";
+        using (DbConnection connection = type switch { "MySQL" => new MySqlConnection(cs), "Firebird" => new FbConnection(cs), _ => new NpgsqlConnection(cs) })
         {
             connection.Open();
-            foreach (var sql in new[] { "DROP TABLE IF EXISTS k_venda", "CREATE TABLE k_venda (codigo INT, nome VARCHAR(10))",
-                "INSERT INTO k_venda VALUES " + string.Join(",", Enumerable.Range(0, 300).Select(i => $"({i % 150}, 'N{i % 150}')")) })
+            foreach (var sql in type == "Firebird"
+                ? new[] { "RECREATE TABLE k_venda (codigo INT, nome VARCHAR(10))",
+                    "EXECUTE BLOCK AS DECLARE i INT = 0; BEGIN WHILE (i < 600) DO BEGIN INSERT INTO k_venda VALUES (:i / 3, 'N' || (:i / 3)); i = i + 1; END END" }
+                : new[] { "DROP TABLE IF EXISTS k_venda", "CREATE TABLE k_venda (codigo INT, nome VARCHAR(10))",
+                    "INSERT INTO k_venda VALUES " + string.Join(",", Enumerable.Range(0, 600).Select(i => $"({i / 3}, 'N{i / 3}')")) })
             {
                 using var cmd = connection.CreateCommand();
                 cmd.CommandText = sql;
