@@ -326,8 +326,9 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
     /// </summary>
     private string BuildFirebirdDistinctQuery(string ctes, string mainQuery, string valueField, string labelField)
     {
-        // Firebird: SELECT DISTINCT FIRST N value FROM (query principal)
-        var distinctQuery = $"SELECT DISTINCT FIRST {MaxResults} {valueField} AS value, {labelField} AS label FROM ({mainQuery}) AS _sub_query_for_distinct";
+        // Firebird: SELECT FIRST N DISTINCT value FROM (query principal); FIRST vem antes de DISTINCT,
+        // VALUE é palavra reservada (apelidos entre aspas) e um nome não começa com '_'
+        var distinctQuery = $"SELECT FIRST {MaxResults} DISTINCT {valueField} AS \"value\", {labelField} AS \"label\" FROM ({mainQuery}) AS sub_query_for_distinct";
 
         // Adicionar CTEs na frente se existirem
         if (!string.IsNullOrEmpty(ctes))
@@ -634,12 +635,8 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        // Adicionar TOP após SELECT
-        var topQuery = System.Text.RegularExpressions.Regex.Replace(
-            query,
-            @"\bSELECT\b",
-            $"SELECT TOP {200}",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Adicionar TOP após o primeiro SELECT do nível 0 (depois de DISTINCT)
+        var topQuery = DatabaseQueryHelpers.AddTopAfterFirstSelect(query, 200);
 
         // Se já tem ORDER BY, mantê-lo
         if (System.Text.RegularExpressions.Regex.IsMatch(query, @"\bORDER\s+BY\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
@@ -687,11 +684,8 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return System.Text.RegularExpressions.Regex.Replace(
-            query,
-            @"\bSELECT\b",
-            $"SELECT FIRST {200}",
-            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        // Só no primeiro SELECT do nível 0, não nas subqueries
+        return DatabaseQueryHelpers.AddFirstSkipAfterFirstSelect(query, 200, skip: 0);
     }
 
     private string ApplySapHanaLimit(string query)

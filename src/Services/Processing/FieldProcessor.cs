@@ -110,13 +110,12 @@ public class FieldProcessor : IFieldProcessor
     }
 
     /// <summary>
-    /// The evaluator gets the logger only if it happens to also be an
-    /// ILogger&lt;FormulaEvaluator&gt;; otherwise it receives null.
+    /// The evaluator logs through this processor's logger.
     /// </summary>
     public FieldProcessor(ILogger<FieldProcessor> logger)
     {
         _logger = logger;
-        _formulaEvaluator = new FormulaEvaluator(logger as ILogger<FormulaEvaluator>);
+        _formulaEvaluator = new FormulaEvaluator(logger);
     }
 
     private const int MaxFormulaErrors = 5000;
@@ -259,8 +258,9 @@ public class FieldProcessor : IFieldProcessor
     {
         // Usa ProcessRows internamente
         var res = ProcessRows(new List<Dictionary<string, object?>> { row }, fields);
-        // Rows[0] is safe only because the single-row list is non-empty; the rowIndex argument is
-        // not used, so reported RowIndex is always 0.
+        // Rows[0] is safe only because the single-row list is non-empty; the errors carry the
+        // caller's rowIndex instead of the 0 of the single-row list.
+        foreach (var error in res.Errors) error.RowIndex = rowIndex;
         return new RowProcessResult { Item = res.Rows[0], Errors = res.Errors };
     }
 

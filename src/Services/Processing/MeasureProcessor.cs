@@ -713,11 +713,9 @@ public class MeasureProcessor : IMeasureProcessor
             
             foreach (var key in row.Keys)
             {
-                // The first key that contains the name, ignoring case, is used, so a short name
-                // can match an unrelated column; names over 4 characters also match on all but
-                // their last 4 characters.
-                if (key.Contains(searchFieldName, StringComparison.OrdinalIgnoreCase) ||
-                    (searchFieldName.Length > 4 && key.Contains(searchFieldName.Substring(0, searchFieldName.Length - 4), StringComparison.OrdinalIgnoreCase)))
+                // Only a key equal to the name, ignoring case, is used, so an unrelated column
+                // that merely contains part of the name never supplies the category.
+                if (key.Equals(searchFieldName, StringComparison.OrdinalIgnoreCase))
                 {
                     matchingKey = key;
                     break;
@@ -828,8 +826,8 @@ public class MeasureProcessor : IMeasureProcessor
         // Original measures can have multiple filters
         foreach (var filter in filters)
         {
-            // A filter with no items is skipped rather than matching every row, so a list holding
-            // only empty filters rejects every row.
+            // A filter with no items is skipped rather than matching every row; a list holding
+            // only empty filters lets every row through (see the return below).
             if (filter.FilterItems == null || filter.FilterItems.Count == 0)
             {
                 continue;
@@ -857,9 +855,9 @@ public class MeasureProcessor : IMeasureProcessor
             }
         }
 
-        // Filters is never empty here because the caller returns early on an empty list, so this
-        // always returns false.
-        return (filters.Count == 0, warnings);
+        // No filter matched: the row passes only when every filter had no items, so a list of
+        // empty filters leaves the measure unfiltered.
+        return (filters.All(f => f.FilterItems == null || f.FilterItems.Count == 0), warnings);
     }
 
     private static bool IsNullOrEmptyFilterLookupValue(object? v)
@@ -1142,6 +1140,14 @@ public class MeasureProcessor : IMeasureProcessor
         // Try numeric conversion
         var rowNumeric = ConvertToDouble(rowValue);
         var lookupNumeric = ConvertToDouble(filterValue);
+
+        // Dates do not read as numbers, so greater/smaller compares them by their ticks
+        if (IsNumericOrDateComparison(comparisonType) && !(rowNumeric.HasValue && lookupNumeric.HasValue) &&
+            TryParseDate(rowValue) is DateTime rowDate && TryParseDate(filterValue) is DateTime lookupDate)
+        {
+            rowNumeric = rowDate.Ticks;
+            lookupNumeric = lookupDate.Ticks;
+        }
 
         return comparisonType switch
         {
