@@ -54,9 +54,9 @@ namespace MeasureApi.Services.Database.Engines
             if (DatabaseQueryHelpers.HasLimitAtDepthZero(query))
                 return query;
 
-            // The trailing semicolon is removed so LIMIT is appended inside the statement, not
-            // after it.
-            return $"{query.TrimEnd(';')} LIMIT {limit}";
+            // Trailing whitespace and the semicolon are removed so LIMIT is appended inside the
+            // statement, not after it.
+            return $"{query.TrimEnd().TrimEnd(';')} LIMIT {limit}";
         }
 
         /// <summary>

@@ -64,9 +64,9 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         }
 
         // Adiciona LIMIT
-        string trimmedQuery = query.TrimEnd(';');
-        // Only trailing semicolons are removed; trailing spaces or a comment after the last clause
-        // stay, and the LIMIT is appended after them.
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
+        // Trailing whitespace and semicolons are removed; a comment after the last clause stays,
+        // and the LIMIT is appended after it.
         return $"{trimmedQuery} LIMIT {limit}";
     }
 
@@ -112,7 +112,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         try
         {
             string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-            finalQuery = finalQuery.TrimEnd(';');
+            finalQuery = finalQuery.TrimEnd().TrimEnd(';');
 
             string connectionString = BuildConnectionString(settings);
             // The first HANA check reads only the connection string. A plain DSN gets its second
@@ -294,7 +294,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
                 Logger.LogDebug("Tentando reconexão HANA ODBC com estratégia: {Strategy}", label);
 
                 string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-                finalQuery = finalQuery.TrimEnd(';');
+                finalQuery = finalQuery.TrimEnd().TrimEnd(';');
                 finalQuery = ConvertTopToHanaLimit(finalQuery);
 
                 var retryResult = await Task.Run(() =>

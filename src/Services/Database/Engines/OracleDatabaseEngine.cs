@@ -128,7 +128,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         }
 
         bool hasOrderByDepthZero = DatabaseQueryHelpers.HasOrderByAtDepthZero(query);
-        string trimmedQuery = query.TrimEnd(';');
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
 
         // Se não há ORDER BY no nível 0, adiciona ORDER BY 1 antes do FETCH FIRST
         if (hasOrderByDepthZero)
@@ -175,7 +175,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         {
             // Aplica substituições no SQL
             string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-            finalQuery = finalQuery.TrimEnd(';');
+            finalQuery = finalQuery.TrimEnd().TrimEnd(';');
             
             // Usa fallback automático de connection strings
             using var connection = await GetConnectionWithFallback(settings);

@@ -49,7 +49,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
             return query;
         }
 
-        string trimmedQuery = query.TrimEnd(';');
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
         return $"{trimmedQuery} LIMIT {limit}";
     }
 

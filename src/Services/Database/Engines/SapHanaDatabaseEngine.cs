@@ -140,10 +140,10 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
         if (DatabaseQueryHelpers.HasLimitAtDepthZero(query) || DatabaseQueryHelpers.HasTopAtDepthZero(query))
             return query;
 
-        // Only trailing semicolons are trimmed. Trailing whitespace before a semicolon stays,
-        // which is harmless here. Example: "SELECT a FROM t;" with limit 10 gives "SELECT a FROM t
-        // LIMIT 10".
-        return $"{query.TrimEnd(';')} LIMIT {limit}";
+        // Trailing whitespace, then trailing semicolons, are trimmed. Whitespace before a semicolon
+        // stays, which is harmless here. Example: "SELECT a FROM t;" with limit 10 gives "SELECT a
+        // FROM t LIMIT 10".
+        return $"{query.TrimEnd().TrimEnd(';')} LIMIT {limit}";
     }
 
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(
@@ -176,7 +176,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             string finalQuery = ApplyQueryReplacements(query, queryReplacements);
             
             // Remover ponto e vírgula final
-            finalQuery = finalQuery.TrimEnd(';');
+            finalQuery = finalQuery.TrimEnd().TrimEnd(';');
             
             var connectionString = BuildConnectionString(settings);
 
