@@ -94,6 +94,7 @@ public class QueryRewriteTests
     [InlineData(DatabaseType.Odbc, "limit", "SELECT TOP 5 a FROM t", "SELECT TOP 5 a FROM t")]
     [InlineData(DatabaseType.Odbc, "limit", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 10")]
     [InlineData(DatabaseType.Odbc, "page", "SELECT a FROM t LIMIT 5", "SELECT a FROM t ORDER BY 1 LIMIT 10 OFFSET 20")]
+    [InlineData(DatabaseType.Odbc, "page", "SELECT a FROM (SELECT a FROM t ORDER BY a LIMIT 5) x", "SELECT a FROM (SELECT a FROM t ORDER BY a LIMIT 5) x ORDER BY 1 LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.Odbc, "count", "SELECT TOP 5 a FROM t ORDER BY a", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     public void Engine_rewrites_for_limit_page_and_count(DatabaseType type, string operation, string query, string expected)
     {

@@ -80,19 +80,19 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         query = query.Trim().TrimEnd(';');
 
         // Se já tiver OFFSET, não faz nada
-        bool hasOffsetClause = Regex.IsMatch(query, @"\bOFFSET\s+\d+", RegexOptions.IgnoreCase);
-        // An existing OFFSET returns the query as written, so the requested page and size are
-        // ignored in that case.
+        bool hasOffsetClause = DatabaseQueryHelpers.HasOffsetAtDepthZero(query);
+        // An OFFSET at the outer level returns the query as written, so the requested page and
+        // size are ignored in that case.
         if (hasOffsetClause)
         {
             return query;
         }
 
         // Remove LIMIT existente para aplicar paginação correta
-        query = Regex.Replace(query, @"\s*\bLIMIT\s+\d+\s*(OFFSET\s+\d+)?\s*", " ", RegexOptions.IgnoreCase).Trim();
+        query = DatabaseQueryHelpers.StripLimitAtDepthZero(query);
 
         // Se não tem ORDER BY, adiciona um padrão (necessário para paginação servidor)
-        bool hasOrderByClause = Regex.IsMatch(query, @"\bORDER\s+BY\b", RegexOptions.IgnoreCase);
+        bool hasOrderByClause = DatabaseQueryHelpers.HasOrderByAtDepthZero(query);
         if (!hasOrderByClause)
         {
             // Without an ORDER BY, row order between pages is not fixed; ORDER BY 1 sorts by the
