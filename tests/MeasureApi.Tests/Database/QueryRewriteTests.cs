@@ -88,6 +88,7 @@ public class QueryRewriteTests
     [InlineData(DatabaseType.MySQL, "page", "SELECT a FROM t LIMIT 5", "SELECT a FROM t ORDER BY 1 LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.MySQL, "count", "SELECT a FROM t ORDER BY a LIMIT 10, 5", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     [InlineData(DatabaseType.Firebird, "limit", "SELECT DISTINCT a FROM t", "SELECT FIRST 10 DISTINCT a FROM t")]
+    [InlineData(DatabaseType.Firebird, "limit", "WITH c AS (SELECT a FROM t) SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1;", "WITH c AS (SELECT a FROM t) SELECT FIRST 10 * FROM (SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1) AS limit_wrapper")]
     [InlineData(DatabaseType.Firebird, "page", "SELECT FIRST 5 a FROM t", "SELECT FIRST 10 SKIP 20 a FROM t ORDER BY 1")]
     [InlineData(DatabaseType.Firebird, "page", "WITH c AS (SELECT a FROM t) SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1", "WITH c AS (SELECT a FROM t) SELECT FIRST 10 SKIP 20 * FROM (SELECT a FROM c UNION ALL SELECT b FROM u) AS paginated_wrapper ORDER BY 1")]
     [InlineData(DatabaseType.Firebird, "count", "SELECT FIRST 5 SKIP 10 a FROM t ORDER BY a", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]

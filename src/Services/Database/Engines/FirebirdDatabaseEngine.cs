@@ -55,6 +55,14 @@ namespace MeasureApi.Services.Database.Engines
             if (DatabaseQueryHelpers.HasFirstSkipAtDepthZero(query))
                 return query;
 
+            // For UNION ALL, FIRST after the first SELECT would limit only the first branch, so the
+            // whole union is wrapped instead, with any CTE kept in front of the wrapper.
+            if (DatabaseQueryHelpers.HasUnionAllAtDepthZero(query))
+            {
+                var (cte, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(query.Trim().TrimEnd(';'));
+                return $"{cte} SELECT FIRST {limit} * FROM ({mainQuery}) AS limit_wrapper".TrimStart();
+            }
+
             return DatabaseQueryHelpers.AddFirstSkipAfterFirstSelect(query, limit, skip: 0);
         }
 
