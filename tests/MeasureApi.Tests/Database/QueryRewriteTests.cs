@@ -1,3 +1,4 @@
+using System.Data.Odbc;
 using MeasureApi.Models;
 using MeasureApi.Services.Database;
 using MeasureApi.Services.Database.Helpers;
@@ -5,7 +6,8 @@ using MeasureApi.Services.Database.Helpers;
 namespace MeasureApi.Tests.Database;
 
 /// <summary>
-/// SQL rewriting: the helpers' depth-zero rules and each engine's limit, page (3 of 10) and count.
+/// SQL rewriting: the helpers' depth-zero rules and each engine's limit, page (3 of 10) and count;
+/// then the ODBC credentials.
 /// </summary>
 public class QueryRewriteTests
 {
@@ -107,5 +109,13 @@ public class QueryRewriteTests
             _ => engine.BuildCountQuery(query)
         };
         Assert.Equal(expected, rewritten);
+    }
+
+    [Fact]
+    public void Odbc_credentials_stay_whole_in_the_connection_string()
+    {
+        var settings = new DbConnectionSettings { DatabaseType = DatabaseType.Odbc, ConnectionString = "DSN=x", Username = "u", Password = "p;w}d" };
+        var built = new OdbcConnectionStringBuilder(DatabaseEngineFactory.Get(settings.DatabaseType, DatabaseTestServices.Provider).BuildConnectionString(settings));
+        Assert.Equal("{p;w}}d}", built["PWD"]);
     }
 }

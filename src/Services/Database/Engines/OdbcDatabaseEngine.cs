@@ -37,14 +37,14 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
             parts.Add(settings.ConnectionString);
         }
 
-        // Adiciona UID e PWD se informados
+        // Adiciona UID e PWD se informados (entre chaves quando o valor tem ';', '{' ou '}')
         if (!string.IsNullOrEmpty(settings.Username))
         {
-            parts.Add($"UID={settings.Username}");
+            parts.Add(new OdbcConnectionStringBuilder { ["UID"] = settings.Username }.ConnectionString);
         }
         if (!string.IsNullOrEmpty(settings.Password))
         {
-            parts.Add($"PWD={settings.Password}");
+            parts.Add(new OdbcConnectionStringBuilder { ["PWD"] = settings.Password }.ConnectionString);
         }
 
         return string.Join(";", parts);
