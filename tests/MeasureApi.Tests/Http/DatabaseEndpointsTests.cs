@@ -105,6 +105,14 @@ public class DatabaseEndpointsTests : IClassFixture<DatabaseSchemaFixture>
     }
 
     [Fact]
+    public async Task MySql_query_runs_as_one_statement()
+    {
+        var answer = await Ok("execute-paginated-query", new { settings = DatabaseSchemaFixture.Settings("mysql"), query = "SET SESSION TRANSACTION READ WRITE; SELECT id FROM b_dept" });
+
+        Assert.NotNull(Error(answer));
+    }
+
+    [Fact]
     public async Task Missing_database_type_is_reported_as_not_supported()
     {
         var settings = DatabaseSchemaFixture.Settings("pg");

@@ -72,7 +72,9 @@ namespace MeasureApi.Services.Database.Engines
             try
             {
                 var finalQuery = ApplyQueryReplacements(query, queryReplacements);
-                var connectionString = BuildConnectionString(settings);
+                // Batches are turned off, so the query cannot undo the read-only mode below with a
+                // statement of its own before a write.
+                var connectionString = new MySqlConnectionStringBuilder(BuildConnectionString(settings)) { AllowBatch = false }.ConnectionString;
 
                 using var connection = new MySqlConnection(connectionString);
                 await connection.OpenAsync();
