@@ -2,12 +2,13 @@ using System.Data.Odbc;
 using MeasureApi.Models;
 using MeasureApi.Services.Database;
 using MeasureApi.Services.Database.Helpers;
+using MeasureApi.Services.Database.Mappings;
 
 namespace MeasureApi.Tests.Database;
 
 /// <summary>
 /// SQL rewriting: the helpers' depth-zero rules and each engine's limit, page (3 of 10) and count;
-/// then the ODBC credentials.
+/// then the ODBC credentials and a type mapping.
 /// </summary>
 public class QueryRewriteTests
 {
@@ -117,5 +118,11 @@ public class QueryRewriteTests
         var settings = new DbConnectionSettings { DatabaseType = DatabaseType.Odbc, ConnectionString = "DSN=x", Username = "u", Password = "p;w}d" };
         var built = new OdbcConnectionStringBuilder(DatabaseEngineFactory.Get(settings.DatabaseType, DatabaseTestServices.Provider).BuildConnectionString(settings));
         Assert.Equal("{p;w}}d}", built["PWD"]);
+    }
+
+    [Fact]
+    public void SqlServer_numeric_maps_like_decimal()
+    {
+        Assert.Equal(SqlServerTypeMapping.MapToJsType("decimal"), SqlServerTypeMapping.MapToJsType("numeric"));
     }
 }

@@ -19,7 +19,7 @@ namespace MeasureApi.Services.Database.Mappings
 
             // Tipos numéricos decimais
             { "decimal", "decimal" },
-            { "numeric", "number" },
+            { "numeric", "decimal" },
             { "float", "decimal" },
             { "real", "number" },
             { "money", "currency" },
