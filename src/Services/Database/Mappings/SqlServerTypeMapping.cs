@@ -20,7 +20,7 @@ namespace MeasureApi.Services.Database.Mappings
             // Tipos numéricos decimais
             { "decimal", "decimal" },
             { "numeric", "decimal" },
-            { "float", "decimal" },
+            { "float", "number" },
             { "real", "number" },
             { "money", "currency" },
             { "smallmoney", "currency" },
