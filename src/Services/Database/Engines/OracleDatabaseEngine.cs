@@ -179,6 +179,9 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
             
             // Usa fallback automático de connection strings
             using var connection = await GetConnectionWithFallback(settings);
+            // An explicit transaction turns autocommit off, so SET TRANSACTION READ ONLY is not
+            // committed on its own; disposing it rolls back.
+            using var transaction = connection.BeginTransaction();
             
             using var cmd = connection.CreateCommand();
             // The same command runs SET TRANSACTION READ ONLY first, so the query that follows
