@@ -40,10 +40,10 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
     public override string ApplyLimit(string query, int limit)
     {
         // Verifica se já existe no nível 0
-         bool hasLimit = DatabaseQueryHelpers.HasLimitAtDepthZero(query);
+         bool hasLimit = DatabaseQueryHelpers.HasLimitAtDepthZero(query) || DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query);
         
-        // Only LIMIT is checked; a query that already ends in FETCH FIRST still gets LIMIT
-        // appended.
+        // A LIMIT or a FETCH FIRST already present keeps the query as it is, since LIMIT cannot
+        // follow FETCH.
         if (hasLimit)
         {
             return query;
