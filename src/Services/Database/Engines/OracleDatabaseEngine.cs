@@ -118,10 +118,10 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
     {
         // Oracle 12c+: SELECT ... FETCH FIRST ... ROWS ONLY
         // Apenas verifica se já existe no nível 0
-        bool hasLimit = DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query);
+        bool hasLimit = DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query) || DatabaseQueryHelpers.HasOffsetAtDepthZero(query);
 
-        // Only FETCH FIRST at depth zero counts as an existing limit; a ROWNUM filter or an OFFSET
-        // clause does not stop FETCH FIRST from being appended.
+        // FETCH FIRST/NEXT or OFFSET at depth zero counts as an existing limit; a ROWNUM filter
+        // does not stop FETCH FIRST from being appended.
         if (hasLimit)
         {
             return query;
