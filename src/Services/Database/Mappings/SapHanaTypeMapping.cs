@@ -52,6 +52,7 @@ namespace MeasureApi.Services.Database.Mappings
 
             // Tipos especiais
             { "ST_GEOMETRY", "Object" },
+            { "ST_POINT", "Object" },
             { "JSON", "Object" }
         };
 
