@@ -89,16 +89,18 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
 
         foreach (var connectionString in connectionStrings)
         {
+            OracleConnection? connection = null;
             try
             {
-                // When OpenAsync throws, this connection object is not disposed before the next
+                // When OpenAsync throws, this connection object is disposed before the next
                 // string is tried.
-                var connection = new OracleConnection(connectionString);
+                connection = new OracleConnection(connectionString);
                 await connection.OpenAsync();
                 return connection; // Sucesso!
             }
             catch (Exception ex)
             {
+                connection?.Dispose();
                 lastException = ex;
                 var maskedConnectionString = string.IsNullOrEmpty(settings.Password)
                     ? connectionString
