@@ -121,10 +121,11 @@ namespace MeasureApi.Services.Database.Engines
             Dictionary<string, string> queryReplacements = null)
         {
             string originalQuery = query;
+            string finalQuery = query;
 
             try
             {
-                var finalQuery = ApplyQueryReplacements(query, queryReplacements);
+                finalQuery = ApplyQueryReplacements(query, queryReplacements);
                 var connectionString = BuildConnectionString(settings);
 
                 using var connection = new FbConnection(connectionString);
@@ -142,9 +143,9 @@ namespace MeasureApi.Services.Database.Engines
             {
                 Logger.LogError(ex, "Erro ao executar query Firebird");
 
-                // The query before replacements is passed so error positions can refer to the text
-                // the user wrote.
-                var details = ExtractErrorDetails(ex, originalQuery, query);
+                // Both the query before replacements and the text that ran are passed; error
+                // positions refer to the text that ran.
+                var details = ExtractErrorDetails(ex, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,

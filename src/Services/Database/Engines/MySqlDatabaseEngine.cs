@@ -68,10 +68,11 @@ namespace MeasureApi.Services.Database.Engines
             Dictionary<string, string> queryReplacements = null)
         {
             string originalQuery = query;
+            string finalQuery = query;
 
             try
             {
-                var finalQuery = ApplyQueryReplacements(query, queryReplacements);
+                finalQuery = ApplyQueryReplacements(query, queryReplacements);
                 // Batches are turned off, so the query cannot undo the read-only mode below with a
                 // statement of its own before a write.
                 var connectionString = new MySqlConnectionStringBuilder(BuildConnectionString(settings)) { AllowBatch = false }.ConnectionString;
@@ -98,7 +99,7 @@ namespace MeasureApi.Services.Database.Engines
 
                 // The query before replacements is kept so reported error details can reference
                 // the caller's text.
-                var details = ExtractErrorDetails(myEx, originalQuery, query);
+                var details = ExtractErrorDetails(myEx, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,
@@ -110,7 +111,7 @@ namespace MeasureApi.Services.Database.Engines
             {
                 Logger.LogError(ex, "Erro ao executar query MySQL");
 
-                var details = ExtractErrorDetails(ex, originalQuery, query);
+                var details = ExtractErrorDetails(ex, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,

@@ -173,10 +173,11 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null)
     {
         string originalQuery = query;
+        string finalQuery = query;
         try
         {
             // Aplica substituições no SQL
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
             finalQuery = finalQuery.TrimEnd().TrimEnd(';');
             
             // Usa fallback automático de connection strings
@@ -208,7 +209,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         catch (OracleException oex)
         {
             Logger.LogError(oex, "Erro ao executar query Oracle");
-            var errorDetails = ExtractErrorDetails(oex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(oex, originalQuery, finalQuery);
             // The friendly message from HandleConnectionError is used only when the extractor
             // returns null.
             return new DatabaseReadResult { Success = false, Error = errorDetails?.Message ?? HandleConnectionError(oex), ErrorDetails = errorDetails };
@@ -216,7 +217,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         catch (Exception ex)
         {
             Logger.LogError(ex, "Erro ao executar query Oracle");
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult { Success = false, Error = errorDetails?.Message ?? HandleConnectionError(ex), ErrorDetails = errorDetails };
         }
     }

@@ -56,10 +56,11 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null)
     {
         string originalQuery = query;
+        string finalQuery = query;
         try
         {
             // Deixa o SQL inteiro intocado aqui (sem Trim); apenas aplica as substituições.
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
 
             string connectionString = BuildConnectionString(settings);
 
@@ -82,7 +83,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         catch (PostgresException pgEx)
         {
             Logger.LogError(pgEx, "Erro ao executar query PostgreSQL");
-            var errorDetails = ExtractErrorDetails(pgEx, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(pgEx, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 
@@ -93,7 +94,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         catch (Exception ex)
         {
             Logger.LogError(ex, "Erro ao executar query PostgreSQL");
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 

@@ -166,14 +166,14 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             };
         }
 
-        // The query before replacements is kept so error details can map positions back to what
-        // the user wrote.
+        // The query before replacements is kept so error details can show what the user wrote.
         string originalQuery = query;
+        string finalQuery = query;
         
         try
         {
             // Aplicar substituições ANTES de remover ponto e vírgula
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
             
             // Remover ponto e vírgula final
             finalQuery = finalQuery.TrimEnd().TrimEnd(';');
@@ -211,9 +211,8 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
         catch (HanaException hanaEx)
         {
             Logger.LogError(hanaEx, "Erro ao executar query SAP HANA");
-            // Both arguments passed here are the unreplaced query, so the replaced text never
-            // reaches the error extractor.
-            var errorDetails = ExtractErrorDetails(hanaEx, originalQuery, query);
+            // The query as written and the text that ran both reach the error extractor.
+            var errorDetails = ExtractErrorDetails(hanaEx, originalQuery, finalQuery);
             
             // Verifica se é erro de driver/nativo
             var errorMessage = hanaEx.Message?.ToLower() ?? "";
@@ -245,7 +244,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
         catch (Exception ex)
         {
             Logger.LogError(ex, "Erro ao executar query SAP HANA");
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 

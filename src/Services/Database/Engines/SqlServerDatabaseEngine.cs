@@ -81,11 +81,12 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
         Dictionary<string, string>? queryReplacements = null)
     {
         string originalQuery = query;
+        string finalQuery = query;
         
         try
         {
             // Aplicar substituições se existirem
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
             
             var connectionString = BuildConnectionString(settings);
 
@@ -108,7 +109,7 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
         {
             Logger.LogError(sqlEx, "Erro ao executar query SQL Server");
             // Extrair detalhes do erro para ajudar o usuário (com query original e modificada para mapeamento de linha)
-            var errorDetails = ExtractErrorDetails(sqlEx, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(sqlEx, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 
@@ -120,7 +121,7 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
         {
             Logger.LogError(ex, "Erro ao executar query SQL Server");
             // Extrair detalhes do erro para ajudar o usuário
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 
