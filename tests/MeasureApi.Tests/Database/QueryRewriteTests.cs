@@ -1,11 +1,14 @@
+using System.Data.Odbc;
 using MeasureApi.Models;
 using MeasureApi.Services.Database;
 using MeasureApi.Services.Database.Helpers;
+using MeasureApi.Services.Database.Mappings;
 
 namespace MeasureApi.Tests.Database;
 
 /// <summary>
-/// SQL rewriting: the helpers' depth-zero rules and each engine's limit, page (3 of 10) and count.
+/// SQL rewriting: the helpers' depth-zero rules and each engine's limit, page (3 of 10) and count;
+/// then the ODBC credentials and a type mapping.
 /// </summary>
 public class QueryRewriteTests
 {
@@ -72,23 +75,30 @@ public class QueryRewriteTests
     [InlineData(DatabaseType.SQLServer, "page", "SELECT TOP 5 a FROM t", "SELECT a FROM t ORDER BY 1 OFFSET 20 ROWS FETCH NEXT 10 ROWS ONLY")]
     [InlineData(DatabaseType.SQLServer, "count", "WITH c AS (SELECT a FROM t) SELECT a FROM c ORDER BY a OFFSET 5 ROWS FETCH NEXT 5 ROWS ONLY", "WITH c AS (SELECT a FROM t) SELECT COUNT(*) as total_count FROM (SELECT a FROM c) AS count_query_wrapper")]
     [InlineData(DatabaseType.OracleDB, "limit", "SELECT a FROM t WHERE b IN (SELECT b FROM u FETCH FIRST 1 ROWS ONLY)", "SELECT a FROM t WHERE b IN (SELECT b FROM u FETCH FIRST 1 ROWS ONLY) ORDER BY 1 FETCH FIRST 10 ROWS ONLY")]
+    [InlineData(DatabaseType.OracleDB, "limit", "SELECT a FROM t ORDER BY a;\n", "SELECT a FROM t ORDER BY a FETCH FIRST 10 ROWS ONLY")]
     [InlineData(DatabaseType.OracleDB, "page", "SELECT a FROM t ORDER BY a FETCH FIRST 5 ROWS ONLY", "SELECT a FROM t ORDER BY a OFFSET 20 ROWS FETCH NEXT 10 ROWS ONLY")]
     [InlineData(DatabaseType.OracleDB, "count", "WITH c AS (SELECT a FROM t) SELECT a FROM c ORDER BY a;", "WITH c AS (SELECT a FROM t) SELECT COUNT(*) total_count FROM (SELECT a FROM c) count_query_wrapper")]
     [InlineData(DatabaseType.SAPHANA, "limit", "SELECT a FROM (SELECT a FROM t LIMIT 1) x;", "SELECT a FROM (SELECT a FROM t LIMIT 1) x LIMIT 10")]
+    [InlineData(DatabaseType.SAPHANA, "limit", "SELECT a FROM t; ", "SELECT a FROM t LIMIT 10")]
     [InlineData(DatabaseType.SAPHANA, "page", "SELECT a, ROW_NUMBER() OVER (ORDER BY b) r FROM t LIMIT 3", "SELECT a, ROW_NUMBER() OVER (ORDER BY b) r FROM t ORDER BY 1 LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.SAPHANA, "count", "SELECT a FROM t ORDER BY a LIMIT 5 OFFSET 10;", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     [InlineData(DatabaseType.PostgreSQL, "limit", "SELECT a FROM t LIMIT 5", "SELECT a FROM t LIMIT 5")]
+    [InlineData(DatabaseType.PostgreSQL, "limit", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 10")]
     [InlineData(DatabaseType.PostgreSQL, "page", "SELECT a FROM t ORDER BY a;", "SELECT a FROM t ORDER BY a LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.PostgreSQL, "count", "SELECT a FROM t ORDER BY a LIMIT 5 OFFSET 10", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     [InlineData(DatabaseType.MySQL, "limit", "SELECT a FROM t;", "SELECT a FROM t LIMIT 10")]
+    [InlineData(DatabaseType.MySQL, "limit", "SELECT a FROM t;\r\n", "SELECT a FROM t LIMIT 10")]
     [InlineData(DatabaseType.MySQL, "page", "SELECT a FROM t LIMIT 5", "SELECT a FROM t ORDER BY 1 LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.MySQL, "count", "SELECT a FROM t ORDER BY a LIMIT 10, 5", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     [InlineData(DatabaseType.Firebird, "limit", "SELECT DISTINCT a FROM t", "SELECT FIRST 10 DISTINCT a FROM t")]
+    [InlineData(DatabaseType.Firebird, "limit", "WITH c AS (SELECT a FROM t) SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1;", "WITH c AS (SELECT a FROM t) SELECT FIRST 10 * FROM (SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1) AS limit_wrapper")]
     [InlineData(DatabaseType.Firebird, "page", "SELECT FIRST 5 a FROM t", "SELECT FIRST 10 SKIP 20 a FROM t ORDER BY 1")]
     [InlineData(DatabaseType.Firebird, "page", "WITH c AS (SELECT a FROM t) SELECT a FROM c UNION ALL SELECT b FROM u ORDER BY 1", "WITH c AS (SELECT a FROM t) SELECT FIRST 10 SKIP 20 * FROM (SELECT a FROM c UNION ALL SELECT b FROM u) AS paginated_wrapper ORDER BY 1")]
     [InlineData(DatabaseType.Firebird, "count", "SELECT FIRST 5 SKIP 10 a FROM t ORDER BY a", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     [InlineData(DatabaseType.Odbc, "limit", "SELECT TOP 5 a FROM t", "SELECT TOP 5 a FROM t")]
+    [InlineData(DatabaseType.Odbc, "limit", "SELECT a FROM t;\n", "SELECT a FROM t LIMIT 10")]
     [InlineData(DatabaseType.Odbc, "page", "SELECT a FROM t LIMIT 5", "SELECT a FROM t ORDER BY 1 LIMIT 10 OFFSET 20")]
+    [InlineData(DatabaseType.Odbc, "page", "SELECT a FROM (SELECT a FROM t ORDER BY a LIMIT 5) x", "SELECT a FROM (SELECT a FROM t ORDER BY a LIMIT 5) x ORDER BY 1 LIMIT 10 OFFSET 20")]
     [InlineData(DatabaseType.Odbc, "count", "SELECT TOP 5 a FROM t ORDER BY a", "SELECT COUNT(*) as total_count FROM (SELECT a FROM t) AS count_query_wrapper")]
     public void Engine_rewrites_for_limit_page_and_count(DatabaseType type, string operation, string query, string expected)
     {
@@ -100,5 +110,19 @@ public class QueryRewriteTests
             _ => engine.BuildCountQuery(query)
         };
         Assert.Equal(expected, rewritten);
+    }
+
+    [Fact]
+    public void Odbc_credentials_stay_whole_in_the_connection_string()
+    {
+        var settings = new DbConnectionSettings { DatabaseType = DatabaseType.Odbc, ConnectionString = "DSN=x", Username = "u", Password = "p;w}d" };
+        var built = new OdbcConnectionStringBuilder(DatabaseEngineFactory.Get(settings.DatabaseType, DatabaseTestServices.Provider).BuildConnectionString(settings));
+        Assert.Equal("{p;w}}d}", built["PWD"]);
+    }
+
+    [Fact]
+    public void SqlServer_numeric_maps_like_decimal()
+    {
+        Assert.Equal(SqlServerTypeMapping.MapToJsType("decimal"), SqlServerTypeMapping.MapToJsType("numeric"));
     }
 }

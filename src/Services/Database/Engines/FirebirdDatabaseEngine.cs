@@ -55,6 +55,14 @@ namespace MeasureApi.Services.Database.Engines
             if (DatabaseQueryHelpers.HasFirstSkipAtDepthZero(query))
                 return query;
 
+            // For UNION ALL, FIRST after the first SELECT would limit only the first branch, so the
+            // whole union is wrapped instead, with any CTE kept in front of the wrapper.
+            if (DatabaseQueryHelpers.HasUnionAllAtDepthZero(query))
+            {
+                var (cte, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(query.Trim().TrimEnd(';'));
+                return $"{cte} SELECT FIRST {limit} * FROM ({mainQuery}) AS limit_wrapper".TrimStart();
+            }
+
             return DatabaseQueryHelpers.AddFirstSkipAfterFirstSelect(query, limit, skip: 0);
         }
 
@@ -113,10 +121,11 @@ namespace MeasureApi.Services.Database.Engines
             Dictionary<string, string> queryReplacements = null)
         {
             string originalQuery = query;
+            string finalQuery = query;
 
             try
             {
-                var finalQuery = ApplyQueryReplacements(query, queryReplacements);
+                finalQuery = ApplyQueryReplacements(query, queryReplacements);
                 var connectionString = BuildConnectionString(settings);
 
                 using var connection = new FbConnection(connectionString);
@@ -134,9 +143,9 @@ namespace MeasureApi.Services.Database.Engines
             {
                 Logger.LogError(ex, "Erro ao executar query Firebird");
 
-                // The query before replacements is passed so error positions can refer to the text
-                // the user wrote.
-                var details = ExtractErrorDetails(ex, originalQuery, query);
+                // Both the query before replacements and the text that ran are passed; error
+                // positions refer to the text that ran.
+                var details = ExtractErrorDetails(ex, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,

@@ -54,9 +54,9 @@ namespace MeasureApi.Services.Database.Engines
             if (DatabaseQueryHelpers.HasLimitAtDepthZero(query))
                 return query;
 
-            // The trailing semicolon is removed so LIMIT is appended inside the statement, not
-            // after it.
-            return $"{query.TrimEnd(';')} LIMIT {limit}";
+            // Trailing whitespace and the semicolon are removed so LIMIT is appended inside the
+            // statement, not after it.
+            return $"{query.TrimEnd().TrimEnd(';')} LIMIT {limit}";
         }
 
         /// <summary>
@@ -68,11 +68,14 @@ namespace MeasureApi.Services.Database.Engines
             Dictionary<string, string> queryReplacements = null)
         {
             string originalQuery = query;
+            string finalQuery = query;
 
             try
             {
-                var finalQuery = ApplyQueryReplacements(query, queryReplacements);
-                var connectionString = BuildConnectionString(settings);
+                finalQuery = ApplyQueryReplacements(query, queryReplacements);
+                // Batches are turned off, so the query cannot undo the read-only mode below with a
+                // statement of its own before a write.
+                var connectionString = new MySqlConnectionStringBuilder(BuildConnectionString(settings)) { AllowBatch = false }.ConnectionString;
 
                 using var connection = new MySqlConnection(connectionString);
                 await connection.OpenAsync();
@@ -96,7 +99,7 @@ namespace MeasureApi.Services.Database.Engines
 
                 // The query before replacements is kept so reported error details can reference
                 // the caller's text.
-                var details = ExtractErrorDetails(myEx, originalQuery, query);
+                var details = ExtractErrorDetails(myEx, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,
@@ -108,7 +111,7 @@ namespace MeasureApi.Services.Database.Engines
             {
                 Logger.LogError(ex, "Erro ao executar query MySQL");
 
-                var details = ExtractErrorDetails(ex, originalQuery, query);
+                var details = ExtractErrorDetails(ex, originalQuery, finalQuery);
                 return new DatabaseReadResult
                 {
                     Success = false,

@@ -37,14 +37,14 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
             parts.Add(settings.ConnectionString);
         }
 
-        // Adiciona UID e PWD se informados
+        // Adiciona UID e PWD se informados (entre chaves quando o valor tem ';', '{' ou '}')
         if (!string.IsNullOrEmpty(settings.Username))
         {
-            parts.Add($"UID={settings.Username}");
+            parts.Add(new OdbcConnectionStringBuilder { ["UID"] = settings.Username }.ConnectionString);
         }
         if (!string.IsNullOrEmpty(settings.Password))
         {
-            parts.Add($"PWD={settings.Password}");
+            parts.Add(new OdbcConnectionStringBuilder { ["PWD"] = settings.Password }.ConnectionString);
         }
 
         return string.Join(";", parts);
@@ -64,9 +64,9 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         }
 
         // Adiciona LIMIT
-        string trimmedQuery = query.TrimEnd(';');
-        // Only trailing semicolons are removed; trailing spaces or a comment after the last clause
-        // stay, and the LIMIT is appended after them.
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
+        // Trailing whitespace and semicolons are removed; a comment after the last clause stays,
+        // and the LIMIT is appended after it.
         return $"{trimmedQuery} LIMIT {limit}";
     }
 
@@ -80,19 +80,19 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         query = query.Trim().TrimEnd(';');
 
         // Se já tiver OFFSET, não faz nada
-        bool hasOffsetClause = Regex.IsMatch(query, @"\bOFFSET\s+\d+", RegexOptions.IgnoreCase);
-        // An existing OFFSET returns the query as written, so the requested page and size are
-        // ignored in that case.
+        bool hasOffsetClause = DatabaseQueryHelpers.HasOffsetAtDepthZero(query);
+        // An OFFSET at the outer level returns the query as written, so the requested page and
+        // size are ignored in that case.
         if (hasOffsetClause)
         {
             return query;
         }
 
         // Remove LIMIT existente para aplicar paginação correta
-        query = Regex.Replace(query, @"\s*\bLIMIT\s+\d+\s*(OFFSET\s+\d+)?\s*", " ", RegexOptions.IgnoreCase).Trim();
+        query = DatabaseQueryHelpers.StripLimitAtDepthZero(query);
 
         // Se não tem ORDER BY, adiciona um padrão (necessário para paginação servidor)
-        bool hasOrderByClause = Regex.IsMatch(query, @"\bORDER\s+BY\b", RegexOptions.IgnoreCase);
+        bool hasOrderByClause = DatabaseQueryHelpers.HasOrderByAtDepthZero(query);
         if (!hasOrderByClause)
         {
             // Without an ORDER BY, row order between pages is not fixed; ORDER BY 1 sorts by the
@@ -112,7 +112,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
         try
         {
             string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-            finalQuery = finalQuery.TrimEnd(';');
+            finalQuery = finalQuery.TrimEnd().TrimEnd(';');
 
             string connectionString = BuildConnectionString(settings);
             // The first HANA check reads only the connection string. A plain DSN gets its second
@@ -294,7 +294,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
                 Logger.LogDebug("Tentando reconexão HANA ODBC com estratégia: {Strategy}", label);
 
                 string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-                finalQuery = finalQuery.TrimEnd(';');
+                finalQuery = finalQuery.TrimEnd().TrimEnd(';');
                 finalQuery = ConvertTopToHanaLimit(finalQuery);
 
                 var retryResult = await Task.Run(() =>

@@ -89,16 +89,18 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
 
         foreach (var connectionString in connectionStrings)
         {
+            OracleConnection? connection = null;
             try
             {
-                // When OpenAsync throws, this connection object is not disposed before the next
+                // When OpenAsync throws, this connection object is disposed before the next
                 // string is tried.
-                var connection = new OracleConnection(connectionString);
+                connection = new OracleConnection(connectionString);
                 await connection.OpenAsync();
                 return connection; // Sucesso!
             }
             catch (Exception ex)
             {
+                connection?.Dispose();
                 lastException = ex;
                 var maskedConnectionString = string.IsNullOrEmpty(settings.Password)
                     ? connectionString
@@ -118,17 +120,17 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
     {
         // Oracle 12c+: SELECT ... FETCH FIRST ... ROWS ONLY
         // Apenas verifica se já existe no nível 0
-        bool hasLimit = DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query);
+        bool hasLimit = DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query) || DatabaseQueryHelpers.HasOffsetAtDepthZero(query);
 
-        // Only FETCH FIRST at depth zero counts as an existing limit; a ROWNUM filter or an OFFSET
-        // clause does not stop FETCH FIRST from being appended.
+        // FETCH FIRST/NEXT or OFFSET at depth zero counts as an existing limit; a ROWNUM filter
+        // does not stop FETCH FIRST from being appended.
         if (hasLimit)
         {
             return query;
         }
 
         bool hasOrderByDepthZero = DatabaseQueryHelpers.HasOrderByAtDepthZero(query);
-        string trimmedQuery = query.TrimEnd(';');
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
 
         // Se não há ORDER BY no nível 0, adiciona ORDER BY 1 antes do FETCH FIRST
         if (hasOrderByDepthZero)
@@ -171,14 +173,18 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null)
     {
         string originalQuery = query;
+        string finalQuery = query;
         try
         {
             // Aplica substituições no SQL
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
-            finalQuery = finalQuery.TrimEnd(';');
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = finalQuery.TrimEnd().TrimEnd(';');
             
             // Usa fallback automático de connection strings
             using var connection = await GetConnectionWithFallback(settings);
+            // An explicit transaction turns autocommit off, so SET TRANSACTION READ ONLY is not
+            // committed on its own; disposing it rolls back.
+            using var transaction = connection.BeginTransaction();
             
             using var cmd = connection.CreateCommand();
             // The same command runs SET TRANSACTION READ ONLY first, so the query that follows
@@ -203,7 +209,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         catch (OracleException oex)
         {
             Logger.LogError(oex, "Erro ao executar query Oracle");
-            var errorDetails = ExtractErrorDetails(oex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(oex, originalQuery, finalQuery);
             // The friendly message from HandleConnectionError is used only when the extractor
             // returns null.
             return new DatabaseReadResult { Success = false, Error = errorDetails?.Message ?? HandleConnectionError(oex), ErrorDetails = errorDetails };
@@ -211,7 +217,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         catch (Exception ex)
         {
             Logger.LogError(ex, "Erro ao executar query Oracle");
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult { Success = false, Error = errorDetails?.Message ?? HandleConnectionError(ex), ErrorDetails = errorDetails };
         }
     }

@@ -40,26 +40,27 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
     public override string ApplyLimit(string query, int limit)
     {
         // Verifica se já existe no nível 0
-         bool hasLimit = DatabaseQueryHelpers.HasLimitAtDepthZero(query);
+         bool hasLimit = DatabaseQueryHelpers.HasLimitAtDepthZero(query) || DatabaseQueryHelpers.HasFetchFirstAtDepthZero(query);
         
-        // Only LIMIT is checked; a query that already ends in FETCH FIRST still gets LIMIT
-        // appended.
+        // A LIMIT or a FETCH FIRST already present keeps the query as it is, since LIMIT cannot
+        // follow FETCH.
         if (hasLimit)
         {
             return query;
         }
 
-        string trimmedQuery = query.TrimEnd(';');
+        string trimmedQuery = query.TrimEnd().TrimEnd(';');
         return $"{trimmedQuery} LIMIT {limit}";
     }
 
     public override async Task<DatabaseReadResult> ExecuteQueryAsync(DbConnectionSettings settings, string query, Dictionary<string, string>? queryReplacements = null)
     {
         string originalQuery = query;
+        string finalQuery = query;
         try
         {
             // Deixa o SQL inteiro intocado aqui (sem Trim); apenas aplica as substituições.
-            string finalQuery = ApplyQueryReplacements(query, queryReplacements);
+            finalQuery = ApplyQueryReplacements(query, queryReplacements);
 
             string connectionString = BuildConnectionString(settings);
 
@@ -82,7 +83,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         catch (PostgresException pgEx)
         {
             Logger.LogError(pgEx, "Erro ao executar query PostgreSQL");
-            var errorDetails = ExtractErrorDetails(pgEx, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(pgEx, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 
@@ -93,7 +94,7 @@ public class PostgresDatabaseEngine : BaseDatabaseEngine
         catch (Exception ex)
         {
             Logger.LogError(ex, "Erro ao executar query PostgreSQL");
-            var errorDetails = ExtractErrorDetails(ex, originalQuery, query);
+            var errorDetails = ExtractErrorDetails(ex, originalQuery, finalQuery);
             return new DatabaseReadResult 
             { 
                 Success = false, 

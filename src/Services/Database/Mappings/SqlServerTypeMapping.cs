@@ -19,8 +19,8 @@ namespace MeasureApi.Services.Database.Mappings
 
             // Tipos numéricos decimais
             { "decimal", "decimal" },
-            { "numeric", "number" },
-            { "float", "decimal" },
+            { "numeric", "decimal" },
+            { "float", "number" },
             { "real", "number" },
             { "money", "currency" },
             { "smallmoney", "currency" },
