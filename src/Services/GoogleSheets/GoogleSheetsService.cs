@@ -53,7 +53,7 @@ public class GoogleSheetsService : IGoogleSheetsService
             string fingerprint = CreateFingerprint(spreadsheetId, sheetName, startCell, tokens);
             string cacheKey = ComputeMD5Hash(fingerprint);
 
-            // L\u00ea o cache antes de chamar a API
+            // Lê o cache antes de chamar a API
             if (!forceRefresh)
             {
                 var cached = await GetCacheDataAsync(dbPath, cacheKey);
@@ -79,10 +79,10 @@ public class GoogleSheetsService : IGoogleSheetsService
             // Cria o serviço do Google Sheets com Bearer token
             using var service = CreateSheetsService(tokens);
 
-            // Converte o startCell para \u00edndice num\u00e9rico
+            // Converte o startCell para índice numérico
             var (headerStartCol, headerRowIndex) = ParseCellRef(startCell);
 
-            // Buscar cabe\u00e7alho separadamente para saber quantas colunas temos
+            // Buscar cabeçalho separadamente para saber quantas colunas temos
             var headerRange = $"'{sheetName.Replace("'", "''")}'!{headerRowIndex + 1}:{headerRowIndex + 1}";
             var headerRequest = service.Spreadsheets.Values.Get(spreadsheetId, headerRange);
 
@@ -112,11 +112,11 @@ public class GoogleSheetsService : IGoogleSheetsService
                 };
             }
 
-            // Guarda o n\u00famero de colunas definido pelos cabe\u00e7alhos
-            // Vai ser o tamanho da linha para garantir que todas as linhas se ajustem \u00e0s colunas
+            // Guarda o número de colunas definido pelos cabeçalhos
+            // Vai ser o tamanho da linha para garantir que todas as linhas se ajustem às colunas
             int columnCount = rawHeaders.Count;
 
-            // Tenta obter o gridProperties para ver se h\u00e1 mais colunas definidas na planilha (mesmo vazias)
+            // Tenta obter o gridProperties para ver se há mais colunas definidas na planilha (mesmo vazias)
             try
             {
                 var meta = service.Spreadsheets.Get(spreadsheetId);
@@ -140,16 +140,16 @@ public class GoogleSheetsService : IGoogleSheetsService
                 _logger.LogWarning(ex, "Não foi possível obter gridProperties da planilha, usando comprimento do cabeçalho");
             }
 
-            // Preenche os cabe\u00e7alhos vazios com string vazia at\u00e9 o limite definido
+            // Preenche os cabeçalhos vazios com string vazia até o limite definido
             while (rawHeaders.Count < columnCount)
             {
                 rawHeaders.Add("");
             }
 
-            // Converte o columnCount total para nota\u00e7\u00e3o de letras (ex: 5 colunas = "E", 31 colunas = "AE")
+            // Converte o columnCount total para notação de letras (ex: 5 colunas = "E", 31 colunas = "AE")
             var columnEnd = ToColumnName(columnCount);
 
-            // Lê os dados sem cabe\u00e7alho para contar as linhas
+            // Lê os dados sem cabeçalho para contar as linhas
             var dataRange = $"'{sheetName.Replace("'", "''")}'!A{headerRowIndex + 2}:{columnEnd}";
             var dataCountRequest = service.Spreadsheets.Values.Get(spreadsheetId, dataRange);
             dataCountRequest.ValueRenderOption = SpreadsheetsResource.ValuesResource.GetRequest.ValueRenderOptionEnum.UNFORMATTEDVALUE;
@@ -447,7 +447,7 @@ public class GoogleSheetsService : IGoogleSheetsService
             }
             catch (Exception ex)
             {
-                // Verifica se \u00e9 erro recuper\u00e1vel (429 Too Many Requests, erros de servidor ou limite de cota)
+                // Verifica se é erro recuperável (429 Too Many Requests, erros de servidor ou limite de cota)
                 var status = (ex as Google.GoogleApiException)?.HttpStatusCode;
                 bool isRecoverable = status == System.Net.HttpStatusCode.TooManyRequests || 
                                      ex.Message.Contains("500") || 
@@ -456,7 +456,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                                                                      ex.Message.Contains("quota exceeded", StringComparison.OrdinalIgnoreCase) || 
                                                                      ex.Message.Contains("userRateLimitExceeded", StringComparison.OrdinalIgnoreCase)));
 
-                // Erro de token expirado ou inv\u00e1lido n\u00e3o \u00e9 recuper\u00e1vel por retry normal
+                // Erro de token expirado ou inválido não é recuperável por retry normal
                 bool isAuthError = status == System.Net.HttpStatusCode.Unauthorized || 
                                    (ex.Message.Contains("403") && ex.Message.Contains("invalid_token"));
 
@@ -464,7 +464,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                 // retried and is always turned into a re-login error.
                 if (isAuthError)
                 {
-                    throw new Exception("Falha na autentica\u00e7\u00e3o. \u00c9 necess\u00e1rio fazer login no Google novamente.");
+                    throw new Exception("Falha na autenticação. É necessário fazer login no Google novamente.");
                 }
 
                 if (isRecoverable && attempt < maxRetries - 1)
@@ -474,7 +474,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                     // before the fifth attempt throws.
                     var backoffTime = (int)(Math.Pow(2, attempt) * initialDelayMs + new Random().Next(0, 1000));
                     _logger.LogWarning(
-                        "Chamada \u00e0 API do Sheets falhou (tentativa {Attempt}/{MaxRetries}) com erro: {Error}. Tentando novamente em {BackoffTime}ms...",
+                        "Chamada à API do Sheets falhou (tentativa {Attempt}/{MaxRetries}) com erro: {Error}. Tentando novamente em {BackoffTime}ms...",
                         attempt + 1, maxRetries, ex.Message, backoffTime
                     );
                     await Task.Delay(backoffTime);
@@ -483,7 +483,7 @@ public class GoogleSheetsService : IGoogleSheetsService
                 else
                 {
                     _logger.LogError(
-                        "Chamada \u00e0 API do Sheets falhou ap\u00f3s {Attempt} tentativas ou com erro n\u00e3o recuper\u00e1vel: {Error}",
+                        "Chamada à API do Sheets falhou após {Attempt} tentativas ou com erro não recuperável: {Error}",
                         attempt + 1, ex.Message
                     );
                     throw;
@@ -493,7 +493,7 @@ public class GoogleSheetsService : IGoogleSheetsService
 
         // This is reached only when maxRetries is zero or less. Otherwise the loop either returns
         // or throws.
-        throw new Exception("N\u00famero m\u00e1ximo de tentativas atingido para chamada \u00e0 API do Sheets.");
+        throw new Exception("Número máximo de tentativas atingido para chamada à API do Sheets.");
     }
 
     private class TokenInterceptor : Google.Apis.Http.IHttpExecuteInterceptor
