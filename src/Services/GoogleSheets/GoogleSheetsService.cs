@@ -305,14 +305,14 @@ public class GoogleSheetsService : IGoogleSheetsService
                                 // double, so dates and numbers are handled in one path.
                                 if (value is double d)
                                     numValue = d;
-                                else if (value is int i2)
-                                    numValue = (double)i2;
+                                else if (value is int n)
+                                    numValue = n;
                                 else if (value is long l)
-                                    numValue = (double)l;
+                                    numValue = l;
                                 else if (value is decimal dec)
                                     numValue = (double)dec;
                                 else if (value is float f)
-                                    numValue = (double)f;
+                                    numValue = f;
 
                                 // A number outside a date column falls through to the "Número
                                 // normal" branch below and is stored as a double.
