@@ -536,16 +536,16 @@ public class GoogleSheetsService : IGoogleSheetsService
         }
     }
 
-    private string ToColumnName(int num)
+    private string ToColumnName(int columnNumber)
     {
         string colName = "";
-        while (num > 0)
+        while (columnNumber > 0)
         {
-            int modulo = (num - 1) % 26;
+            int modulo = (columnNumber - 1) % 26;
             // This is bijective base 26 with no zero digit. For example, 1 → "A", 26 → "Z", 27 →
             // "AA" and 31 → "AE". The value 0 gives "", but columnCount is at least 1 here.
             colName = (char)(65 + modulo) + colName;
-            num = (num - 1) / 26;
+            columnNumber = (columnNumber - 1) / 26;
         }
         return colName;
     }
