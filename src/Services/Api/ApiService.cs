@@ -282,11 +282,10 @@ public class ApiService : IApiService
                         break;
 
                     case PaginationType.LinkInBody:
-                        string? nextLinkValue = ResolveNextLink(
+                        nextLink = ResolveNextLink(
                             ExtractValueFromPath(response.Data, paginationSettings.NextLinkPath) as string,
                             request.Url);
-                        nextLink = nextLinkValue;
-                        hasMore = !string.IsNullOrEmpty(nextLinkValue);
+                        hasMore = !string.IsNullOrEmpty(nextLink);
                         break;
 
                     case PaginationType.LinkInHeader:
