@@ -1189,8 +1189,8 @@ public class ApiService : IApiService
                             var mappedList = new List<object?>();
                             foreach (var element in jsonArray.EnumerateArray())
                             {
-                                var extracted2 = ExtractPropertyFromItem(element, part);
-                                mappedList.Add(extracted2);
+                                var elementValue = ExtractPropertyFromItem(element, part);
+                                mappedList.Add(elementValue);
                             }
                             current = mappedList;
                         }
@@ -1237,11 +1237,11 @@ public class ApiService : IApiService
                 }
 
                 // Case-insensitive search
-                foreach (var prop2 in jsonElement.EnumerateObject())
+                foreach (var property in jsonElement.EnumerateObject())
                 {
-                    if (string.Equals(prop2.Name, propertyName, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(property.Name, propertyName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return prop2.Value;
+                        return property.Value;
                     }
                 }
             }
