@@ -68,8 +68,7 @@ public class TelviRixWebhookStorageServiceAdapter : ITelviRixWebhookStorageServi
         await blobClient.DownloadToAsync(ms);
         ms.Position = 0;
         using var sr = new StreamReader(ms);
-        var content = await sr.ReadToEndAsync();
-        return content;
+        return await sr.ReadToEndAsync();
     }
 
     public async Task<string?> DownloadLatestWebhookFileAsync(int tenantId, int projectId, int cubeId)
