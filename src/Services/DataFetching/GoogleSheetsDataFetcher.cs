@@ -46,7 +46,7 @@ public class GoogleSheetsDataFetcher : BaseDataFetcher, IDataFetcher
             // A missing tab defaults to "Sheet1" and a missing start cell to "A1". The cache key
             // uses the raw nulls, so a null tab and an explicit "Sheet1" get separate entries.
             var tabName = sheetConfig.TabName ?? "Sheet1";
-            var range = sheetConfig.StartCell ?? "A1";
+            var startCell = sheetConfig.StartCell ?? "A1";
 
             // An empty ID is checked only after the defaults are applied, so it fails here before
             // any tokens are looked at.
@@ -65,7 +65,7 @@ public class GoogleSheetsDataFetcher : BaseDataFetcher, IDataFetcher
             var result = await _googleSheetsService.GetSheetDataAsync(
                 sheetId,
                 tabName,
-                range,
+                startCell,
                 request.Options.GoogleSheetsTokens,
                 request.Options?.ForceRefresh ?? false,
                 request.Options?.DbPath);
