@@ -32,7 +32,7 @@ public class ExcelFileServiceOptimized
             // give "A@" instead of "Z".
             int modulo = (index - 1) % 26;
             columnName = Convert.ToChar('A' + modulo) + columnName;
-            index = (int)((index - modulo) / 26);
+            index = (index - modulo) / 26;
         }
 
         return columnName;
