@@ -462,7 +462,7 @@ public class ExcelFileServiceOptimized
                         int minColIdx = rawHeaders.Min(GetColumnIndex);
                         int maxColIdx = rawHeaders.Max(GetColumnIndex);
 
-                        var br = new List<string>();
+                        var rawNames = new List<string>();
                         for (int i = minColIdx; i <= maxColIdx; i++)
                         {
                             string key = GetColumnName(i);
@@ -472,11 +472,11 @@ public class ExcelFileServiceOptimized
                             if (row.TryGetValue(key, out var v) && v != null) val = v.ToString() ?? "";
 
                             if (string.IsNullOrWhiteSpace(val))
-                                br.Add(FieldNormalizer.NormalizeFieldName($"Column{br.Count + 1}"));
+                                rawNames.Add(FieldNormalizer.NormalizeFieldName($"Column{rawNames.Count + 1}"));
                             else
-                                br.Add(FieldNormalizer.NormalizeFieldName(val));
+                                rawNames.Add(FieldNormalizer.NormalizeFieldName(val));
                         }
-                        headers = FieldNormalizer.MakeHeadersUnique(br);
+                        headers = FieldNormalizer.MakeHeadersUnique(rawNames);
                         colMapping = new Dictionary<string, string>();
                         // Maps each unique header to its column letter. This relies on headers
                         // keeping the same order and count as colKeys.
