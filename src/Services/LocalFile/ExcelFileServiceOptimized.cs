@@ -77,7 +77,7 @@ public class ExcelFileServiceOptimized
                 return new() { Success = false, Error = "Worksheet não encontrada." };
 
             List<string>? headers = null;
-            List<string> rawHeaderNames = new List<string>(64);
+            List<string> colNames = new List<string>(64);
             string[]? colNamesArray = null;
             Dictionary<string, int>? orderedColIndex = null;
             int totalCount = 0;
@@ -139,7 +139,7 @@ public class ExcelFileServiceOptimized
                                 // The column letters form the row dictionary keys. They stay
                                 // index-aligned with headers, because exactly one name is added
                                 // per letter.
-                                rawHeaderNames.Add(key); // Chave do Dict
+                                colNames.Add(key); // Chave do Dict
 
                                 // Trata valor vazio no cabeçalho
                                 string valRaw = "";
@@ -155,7 +155,7 @@ public class ExcelFileServiceOptimized
                             // Duplicate names are made unique here, so each header can serve as a
                             // key into fieldValueTypes.
                             headers = FieldNormalizer.MakeHeadersUnique(rawNames);
-                            colNamesArray = rawHeaderNames.ToArray();
+                            colNamesArray = colNames.ToArray();
 
                             // Mapa Key -> Index
                             orderedColIndex = new Dictionary<string, int>(colNamesArray.Length, StringComparer.Ordinal);
