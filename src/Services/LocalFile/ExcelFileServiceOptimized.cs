@@ -272,11 +272,6 @@ public class ExcelFileServiceOptimized
         }
     }
 
-
-
-
-
-
     /// <summary>
     /// Builds one converter per header position. Columns named in fieldValueTypes use that type;
     /// all others use the generic ConvertValue.
@@ -408,9 +403,6 @@ public class ExcelFileServiceOptimized
 
         return list;
     }
-
-
-
 
     /// <summary>
     /// Returns one page of non-empty rows. pageNumber is zero-based, so page 2 with size 50 skips
@@ -584,15 +576,6 @@ public class ExcelFileServiceOptimized
             }
         });
     }
-
-
-
-
-
-
-
-
-
 
     /// <summary>
     /// Normalizes a cell value. Whole numbers and decimals become double, and unknown types become
