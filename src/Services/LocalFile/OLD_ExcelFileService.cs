@@ -103,7 +103,7 @@ public class OLD_ExcelFileService
             for (int row = firstRow + 1; row < endRow; row++)
             {
                 var rowData = new List<object?>();
-                var hasData = true; // Flag para verificar se tem dados na linha
+                var isRowEmpty = true; // Flag para verificar se tem dados na linha
                 
                 for (int col = firstColumn; col <= lastColumn; col++)
                 {
@@ -115,7 +115,7 @@ public class OLD_ExcelFileService
                     // Usa o tipo do field se fornecido, senão detecta automaticamente
                     if (!cell.IsEmpty() && !string.IsNullOrWhiteSpace(cell.GetString()))
                     {
-                        hasData = false;
+                        isRowEmpty = false;
                         if (fieldValueTypes != null && fieldValueTypes.TryGetValue(fieldName, out var expectedType))
                         {
                             value = ConvertValue(cell, expectedType);
@@ -130,7 +130,7 @@ public class OLD_ExcelFileService
                 }
                 
                 // Só adiciona a linha se ela tiver pelo menos um valor não vazio
-                if (!hasData)
+                if (!isRowEmpty)
                 {
                     rows.Add(rowData);
                 }
@@ -352,7 +352,7 @@ public class OLD_ExcelFileService
                 for (int row = startRow; row <= endRow; row++)
                 {
                     var rowData = new List<object?>();
-                    var hasData = true; // Flag para verificar se tem dados na linha
+                    var isRowEmpty = true; // Flag para verificar se tem dados na linha
                     
                     for (int col = firstColumn; col <= lastColumn; col++)
                     {
@@ -362,7 +362,7 @@ public class OLD_ExcelFileService
                         // Usa IsEmpty() para verificar se a célula está realmente vazia
                         if (!cell.IsEmpty() && !string.IsNullOrWhiteSpace(cell.GetString()))
                         {
-                            hasData = false;
+                            isRowEmpty = false;
                             value = GetCellValue(cell);
                         }
                         
@@ -370,7 +370,7 @@ public class OLD_ExcelFileService
                     }
                     
                     // Só adiciona a linha se ela tiver pelo menos um valor não vazio
-                    if (!hasData)
+                    if (!isRowEmpty)
                     {
                         rows.Add(rowData);
                     }
