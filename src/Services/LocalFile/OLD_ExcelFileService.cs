@@ -181,8 +181,7 @@ public class OLD_ExcelFileService
                     {
                         try
                         {
-                            var date = DateTime.FromOADate(number);
-                            return date;
+                            return DateTime.FromOADate(number);
                         }
                         catch
                         {
