@@ -154,7 +154,7 @@ public class CubeProcessorService : ICubeProcessorService
             try
             {
                 // Lookup pre-request token for this related cube's profile
-                var preRequestToken = null as string;
+                string? preRequestToken = null;
                 var authConfig = profileConn.ApiConnectionSettings?.GlobalApiSettings?.Authentication;
                 if (authConfig?.Type == Models.AuthenticationType.PreRequest)
                 {
