@@ -32,7 +32,7 @@ public class ExcelFileServiceOptimized
             // give "A@" instead of "Z".
             int modulo = (index - 1) % 26;
             columnName = Convert.ToChar('A' + modulo) + columnName;
-            index = (int)((index - modulo) / 26);
+            index = (index - modulo) / 26;
         }
 
         return columnName;
@@ -77,7 +77,7 @@ public class ExcelFileServiceOptimized
                 return new() { Success = false, Error = "Worksheet não encontrada." };
 
             List<string>? headers = null;
-            List<string> rawHeaderNames = new List<string>(64);
+            List<string> colNames = new List<string>(64);
             string[]? colNamesArray = null;
             Dictionary<string, int>? orderedColIndex = null;
             int totalCount = 0;
@@ -139,7 +139,7 @@ public class ExcelFileServiceOptimized
                                 // The column letters form the row dictionary keys. They stay
                                 // index-aligned with headers, because exactly one name is added
                                 // per letter.
-                                rawHeaderNames.Add(key); // Chave do Dict
+                                colNames.Add(key); // Chave do Dict
 
                                 // Trata valor vazio no cabeçalho
                                 string valRaw = "";
@@ -155,7 +155,7 @@ public class ExcelFileServiceOptimized
                             // Duplicate names are made unique here, so each header can serve as a
                             // key into fieldValueTypes.
                             headers = FieldNormalizer.MakeHeadersUnique(rawNames);
-                            colNamesArray = rawHeaderNames.ToArray();
+                            colNamesArray = colNames.ToArray();
 
                             // Mapa Key -> Index
                             orderedColIndex = new Dictionary<string, int>(colNamesArray.Length, StringComparer.Ordinal);
@@ -271,11 +271,6 @@ public class ExcelFileServiceOptimized
             return new() { Success = false, Error = ex.Message };
         }
     }
-
-
-
-
-
 
     /// <summary>
     /// Builds one converter per header position. Columns named in fieldValueTypes use that type;
@@ -409,9 +404,6 @@ public class ExcelFileServiceOptimized
         return list;
     }
 
-
-
-
     /// <summary>
     /// Returns one page of non-empty rows. pageNumber is zero-based, so page 2 with size 50 skips
     /// 100 rows. Values always use the generic ConvertValue, with no per-field types.
@@ -462,7 +454,7 @@ public class ExcelFileServiceOptimized
                         int minColIdx = rawHeaders.Min(GetColumnIndex);
                         int maxColIdx = rawHeaders.Max(GetColumnIndex);
 
-                        var br = new List<string>();
+                        var rawNames = new List<string>();
                         for (int i = minColIdx; i <= maxColIdx; i++)
                         {
                             string key = GetColumnName(i);
@@ -472,11 +464,11 @@ public class ExcelFileServiceOptimized
                             if (row.TryGetValue(key, out var v) && v != null) val = v.ToString() ?? "";
 
                             if (string.IsNullOrWhiteSpace(val))
-                                br.Add(FieldNormalizer.NormalizeFieldName($"Column{br.Count + 1}"));
+                                rawNames.Add(FieldNormalizer.NormalizeFieldName($"Column{rawNames.Count + 1}"));
                             else
-                                br.Add(FieldNormalizer.NormalizeFieldName(val));
+                                rawNames.Add(FieldNormalizer.NormalizeFieldName(val));
                         }
-                        headers = FieldNormalizer.MakeHeadersUnique(br);
+                        headers = FieldNormalizer.MakeHeadersUnique(rawNames);
                         colMapping = new Dictionary<string, string>();
                         // Maps each unique header to its column letter. This relies on headers
                         // keeping the same order and count as colKeys.
@@ -584,15 +576,6 @@ public class ExcelFileServiceOptimized
             }
         });
     }
-
-
-
-
-
-
-
-
-
 
     /// <summary>
     /// Normalizes a cell value. Whole numbers and decimals become double, and unknown types become
