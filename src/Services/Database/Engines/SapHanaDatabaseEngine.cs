@@ -307,7 +307,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             try
             {
                 // Obtém tipo básico via helper
-                var (mydbtype, mydbjstype) = GetColumnTypeInfo(reader, i);
+                var (typeName, jsType) = GetColumnTypeInfo(reader, i);
                 
                 // Obtém metadados completos do GetSchemaTable se disponível
                 int? length = null;
@@ -373,8 +373,8 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
                 columnDefinitions.Add(new ColumnDefinitionDto
                 {
                     Name = fieldName,
-                    OriginalDataType = mydbtype,
-                    DataTypeName = mydbjstype,
+                    OriginalDataType = typeName,
+                    DataTypeName = jsType,
                     Length = length,
                     Precision = precision,
                     Scale = scale,
