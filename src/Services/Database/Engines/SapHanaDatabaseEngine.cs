@@ -436,7 +436,7 @@ public class SapHanaDatabaseEngine : BaseDatabaseEngine
             }
         }
         
-        LoggerExtensions.LogDebug(Logger,
+        Logger.LogDebug(
             "SAP HANA: total de linhas lidas: {RowCount}",
             rows.Count);
         
