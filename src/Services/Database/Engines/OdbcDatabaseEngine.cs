@@ -301,11 +301,11 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
                 {
                     using var conn = new OdbcConnection(connStr);
                     conn.Open();
-                    using var cmd2 = conn.CreateCommand();
-                    cmd2.CommandText = finalQuery;
-                    cmd2.CommandTimeout = 0;
-                    using var reader2 = cmd2.ExecuteReader();
-                    return ReadDataReaderAsync(reader2).GetAwaiter().GetResult();
+                    using var cmd = conn.CreateCommand();
+                    cmd.CommandText = finalQuery;
+                    cmd.CommandTimeout = 0;
+                    using var reader = cmd.ExecuteReader();
+                    return ReadDataReaderAsync(reader).GetAwaiter().GetResult();
                 });
 
                 Logger.LogInformation("Reconexão HANA ODBC bem-sucedida com estratégia: {Strategy}", label);
