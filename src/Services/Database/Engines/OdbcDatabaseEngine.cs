@@ -160,8 +160,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
                 cmd.CommandTimeout = 0;
 
                 using var reader = cmd.ExecuteReader();
-                var result = ReadDataReaderAsync(reader).GetAwaiter().GetResult();
-                return result;
+                return ReadDataReaderAsync(reader).GetAwaiter().GetResult();
             });
         }
         catch (OdbcException odbcEx) when (IsHanaProtocolError(odbcEx))
@@ -275,7 +274,7 @@ public class OdbcDatabaseEngine : BaseDatabaseEngine
 
         // Estratégia 1: Forçar ENCRYPT=FALSE com os parâmetros de compatibilidade do HANA
         string noEncrypt = baseConnStr.ToUpperInvariant().Contains("ENCRYPT=") 
-            ? System.Text.RegularExpressions.Regex.Replace(baseConnStr, @"ENCRYPT\s*=\s*\w+", "ENCRYPT=FALSE", RegexOptions.IgnoreCase)
+            ? Regex.Replace(baseConnStr, @"ENCRYPT\s*=\s*\w+", "ENCRYPT=FALSE", RegexOptions.IgnoreCase)
             : baseConnStr + ";ENCRYPT=FALSE";
         // These keys are appended without checking for them, so a string that already has one of
         // them ends up with it twice.
