@@ -165,9 +165,7 @@ public class SqlServerDatabaseEngine : BaseDatabaseEngine
         var trimmed = originalQuery.Trim().TrimEnd(';');
         
         // Detecta se a query contém CTE (WITH) e separa CTE da main query
-        var (ctePart, mainQueryPart) = DatabaseQueryHelpers.SplitCTEAndMainQuery(trimmed);
-        
-        var mainQuery = mainQueryPart;
+        var (ctePart, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(trimmed);
         
         // Remove OFFSET e ORDER BY da query
         mainQuery = DatabaseQueryHelpers.StripOffsetAtDepthZero(mainQuery);
