@@ -311,7 +311,7 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
     {
         // The WITH block is split off because a CTE cannot sit inside the FROM (...) wrapper. It
         // goes back in front of COUNT.
-        var (with, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(originalQuery.Trim().TrimEnd(';'));
+        var (cte, mainQuery) = DatabaseQueryHelpers.SplitCTEAndMainQuery(originalQuery.Trim().TrimEnd(';'));
 
         // Remove OFFSET e ORDER BY do main query, pois não devem rodar dentro de subquery
         mainQuery = DatabaseQueryHelpers.StripOffsetAtDepthZero(mainQuery);
@@ -320,11 +320,11 @@ public class OracleDatabaseEngine : BaseDatabaseEngine
         mainQuery = DatabaseQueryHelpers.StripOrderBy(mainQuery);
 
         // Se tem WITH, mantém o CTE antes da contagem
-        if (!string.IsNullOrEmpty(with))
+        if (!string.IsNullOrEmpty(cte))
         {
             // Oracle does not accept AS in a table alias, so the wrapper name follows the subquery
             // directly.
-            return $"{with} SELECT COUNT(*) total_count FROM ({mainQuery}) count_query_wrapper";
+            return $"{cte} SELECT COUNT(*) total_count FROM ({mainQuery}) count_query_wrapper";
         }
 
         return $"SELECT COUNT(*) total_count FROM ({mainQuery}) count_query_wrapper";
