@@ -150,17 +150,17 @@ public class FieldProcessor : IFieldProcessor
                 // Fallbacks rápidos
                 if (rawValues.Count == 0)
                 {
-                    if (field.FallbackKey != null && row.TryGetValue(field.FallbackKey, out var val) && val != null)
+                    if (field.FallbackKey != null && row.TryGetValue(field.FallbackKey, out var fallbackValue) && fallbackValue != null)
                     {
                          if (field.FallbackSubPath != null)
-                            rawValues = NestedPathNavigator.GetValues(val, field.FallbackSubPath);
+                            rawValues = NestedPathNavigator.GetValues(fallbackValue, field.FallbackSubPath);
                          else
-                            rawValues = NestedPathNavigator.ToList(val);
+                            rawValues = NestedPathNavigator.ToList(fallbackValue);
                     }
                     
-                    if (rawValues.Count == 0 && row.TryGetValue(field.NormalizedName, out var val2) && val2 != null)
+                    if (rawValues.Count == 0 && row.TryGetValue(field.NormalizedName, out var directValue) && directValue != null)
                     {
-                        rawValues = NestedPathNavigator.ToList(val2);
+                        rawValues = NestedPathNavigator.ToList(directValue);
                     }
                 }
 
