@@ -21,11 +21,11 @@ public class FieldProcessor : IFieldProcessor
     /// Matches ${Name} placeholders; the capture stops at the first closing brace, so names cannot
     /// contain '}'.
     /// </summary>
-    private static readonly Regex VarPattern1 = new Regex(@"\$\{([^}]+)\}", RegexOptions.Compiled);
+    private static readonly Regex DollarBraceVariablePattern = new Regex(@"\$\{([^}]+)\}", RegexOptions.Compiled);
     /// <summary>
     /// Matches [Name] placeholders; both syntaxes feed the same variable list after normalization.
     /// </summary>
-    private static readonly Regex VarPattern2 = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
+    private static readonly Regex BracketVariablePattern = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
 
     private readonly ILogger<FieldProcessor> _logger;
     private readonly FormulaEvaluator _formulaEvaluator;
@@ -330,8 +330,8 @@ public class FieldProcessor : IFieldProcessor
     private List<string> ExtractVariablesFromFormula(string formula)
     {
          var baseVariables = new HashSet<string>();
-         foreach (Match match in VarPattern1.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
-         foreach (Match match in VarPattern2.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
+         foreach (Match match in DollarBraceVariablePattern.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
+         foreach (Match match in BracketVariablePattern.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
          return baseVariables.ToList();
     }
 }
