@@ -256,7 +256,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
         mainQuery = DatabaseQueryHelpers.StripOrderBy(mainQuery);
 
         // Construir query final no formato: SELECT DISTINCT campo AS value, campo AS label FROM (query) com limite
-        string distinctQuery = dbType switch
+        return dbType switch
         {
             DatabaseType.SQLServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField),
             DatabaseType.PostgreSQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
@@ -266,8 +266,6 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             DatabaseType.SAPHANA => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
             _ => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField)
         };
-
-        return distinctQuery;
     }
 
     /// <summary>
