@@ -660,7 +660,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             query += " ORDER BY 1";
         }
 
-        return $"{query} LIMIT {200}";
+        return $"{query} LIMIT 200";
     }
 
     private string ApplyOracleLimit(string query)
@@ -671,7 +671,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return $"SELECT * FROM ({query}) WHERE ROWNUM <= {200}";
+        return $"SELECT * FROM ({query}) WHERE ROWNUM <= 200";
     }
 
     private string ApplyFirebirdLimit(string query)
@@ -694,7 +694,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return $"{query} LIMIT {200}";
+        return $"{query} LIMIT 200";
     }
 
     /// <summary>
