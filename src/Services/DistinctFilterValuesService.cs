@@ -256,7 +256,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
         mainQuery = DatabaseQueryHelpers.StripOrderBy(mainQuery);
 
         // Construir query final no formato: SELECT DISTINCT campo AS value, campo AS label FROM (query) com limite
-        string distinctQuery = dbType switch
+        return dbType switch
         {
             DatabaseType.SQLServer => BuildSqlServerDistinctQuery(ctes, mainQuery, valueField, labelField),
             DatabaseType.PostgreSQL => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
@@ -266,8 +266,6 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             DatabaseType.SAPHANA => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField),
             _ => BuildStandardDistinctQuery(ctes, mainQuery, valueField, labelField)
         };
-
-        return distinctQuery;
     }
 
     /// <summary>
@@ -662,7 +660,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             query += " ORDER BY 1";
         }
 
-        return $"{query} LIMIT {200}";
+        return $"{query} LIMIT 200";
     }
 
     private string ApplyOracleLimit(string query)
@@ -673,7 +671,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return $"SELECT * FROM ({query}) WHERE ROWNUM <= {200}";
+        return $"SELECT * FROM ({query}) WHERE ROWNUM <= 200";
     }
 
     private string ApplyFirebirdLimit(string query)
@@ -696,7 +694,7 @@ public class DistinctFilterValuesService : IDistinctFilterValuesService
             return query; // Já tem limit
         }
 
-        return $"{query} LIMIT {200}";
+        return $"{query} LIMIT 200";
     }
 
     /// <summary>

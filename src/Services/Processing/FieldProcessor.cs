@@ -21,11 +21,11 @@ public class FieldProcessor : IFieldProcessor
     /// Matches ${Name} placeholders; the capture stops at the first closing brace, so names cannot
     /// contain '}'.
     /// </summary>
-    private static readonly Regex VarPattern1 = new Regex(@"\$\{([^}]+)\}", RegexOptions.Compiled);
+    private static readonly Regex DollarBraceVariablePattern = new Regex(@"\$\{([^}]+)\}", RegexOptions.Compiled);
     /// <summary>
     /// Matches [Name] placeholders; both syntaxes feed the same variable list after normalization.
     /// </summary>
-    private static readonly Regex VarPattern2 = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
+    private static readonly Regex BracketVariablePattern = new Regex(@"\[([^\]]+)\]", RegexOptions.Compiled);
 
     private readonly ILogger<FieldProcessor> _logger;
     private readonly FormulaEvaluator _formulaEvaluator;
@@ -150,17 +150,17 @@ public class FieldProcessor : IFieldProcessor
                 // Fallbacks rápidos
                 if (rawValues.Count == 0)
                 {
-                    if (field.FallbackKey != null && row.TryGetValue(field.FallbackKey, out var val) && val != null)
+                    if (field.FallbackKey != null && row.TryGetValue(field.FallbackKey, out var fallbackValue) && fallbackValue != null)
                     {
                          if (field.FallbackSubPath != null)
-                            rawValues = NestedPathNavigator.GetValues(val, field.FallbackSubPath);
+                            rawValues = NestedPathNavigator.GetValues(fallbackValue, field.FallbackSubPath);
                          else
-                            rawValues = NestedPathNavigator.ToList(val);
+                            rawValues = NestedPathNavigator.ToList(fallbackValue);
                     }
                     
-                    if (rawValues.Count == 0 && row.TryGetValue(field.NormalizedName, out var val2) && val2 != null)
+                    if (rawValues.Count == 0 && row.TryGetValue(field.NormalizedName, out var directValue) && directValue != null)
                     {
-                        rawValues = NestedPathNavigator.ToList(val2);
+                        rawValues = NestedPathNavigator.ToList(directValue);
                     }
                 }
 
@@ -330,8 +330,8 @@ public class FieldProcessor : IFieldProcessor
     private List<string> ExtractVariablesFromFormula(string formula)
     {
          var baseVariables = new HashSet<string>();
-         foreach (Match match in VarPattern1.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
-         foreach (Match match in VarPattern2.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
+         foreach (Match match in DollarBraceVariablePattern.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
+         foreach (Match match in BracketVariablePattern.Matches(formula)) baseVariables.Add(FieldNormalizer.NormalizeFieldName(match.Groups[1].Value.Trim()));
          return baseVariables.ToList();
     }
 }
